@@ -253,7 +253,7 @@ public static class PrinterProbe
     private static async Task<string> IdentifyAsync(string address)
     {
         // Only a host that answers on the printer port is asked for its mac.
-        if (!(await RawPrinting.CanReachAsync("network", address)).Reachable) return "";
+        if (!(await RawPrinting.CanReachAsync("network", address)).ok) return "";
         return await MacResolver.ResolveAsync(address);
     }
 
@@ -265,7 +265,7 @@ public static class PrinterProbe
         // Hosts that already belong to a printer are skipped. The rest are identified one by
         // one, and a mac that a missing printer is known by is reported at its new address.
         var taken = OrderPrinters.All.Where(p => p.HasAddress)
-                    .Select(p => NetworkPrinter.ParseAddress(p.Address).host)
+                    .Select(p => NetworkPrinter.ParseAddress(p.Address).Host)
                     .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var wanted = missing.Select(p => p.Mac).ToHashSet(StringComparer.Ordinal);
         var candidates = hosts.Where(f => f.Transport == "network" && !taken.Contains(f.Target))
@@ -293,7 +293,7 @@ public static class PrinterProbe
         // The printer itself isn't excluded, so its own current address can come back as a
         // candidate.
         var others = OrderPrinters.All.Where(p => p.Id != printer.Id && p.HasAddress)
-                                       .Select(p => NetworkPrinter.ParseAddress(p.Address).host)
+                                       .Select(p => NetworkPrinter.ParseAddress(p.Address).Host)
                                        .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var found = new List<Candidate>();
         foreach (var f in hosts)
