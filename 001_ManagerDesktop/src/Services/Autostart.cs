@@ -61,7 +61,7 @@ public static class Autostart
             using var key = Registry.CurrentUser.OpenSubKey(RunKey, writable: true);
             key?.DeleteValue(EntryName, throwOnMissingValue: false);
         }
-        else if (OperatingSystem.IsLinux())
+        else if (OperatingSystem.IsLinux() && File.Exists(DesktopFile()))
         {
             File.Delete(DesktopFile());
         }

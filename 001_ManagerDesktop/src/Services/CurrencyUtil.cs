@@ -28,14 +28,14 @@ public static class CurrencyUtil
 
     private static int Decimals(string currency)
     {
-        var code = (currency ?? "").Trim().ToLowerInvariant();
+        var code = currency.Trim().ToLowerInvariant();
         return Array.IndexOf(ZeroDecimal, code) >= 0 ? 0 : Array.IndexOf(ThreeDecimal, code) >= 0 ? 3 : 2;
     }
 
     /// <summary>A known sign goes before the figure; any other currency shows its code after it.</summary>
     private static string Dress(string figure, string currency)
     {
-        var code = (currency ?? "").Trim().ToLowerInvariant();
+        var code = currency.Trim().ToLowerInvariant();
         return code switch
         {
             "usd" or "cad" or "aud" or "nzd" or "sgd" or "hkd" or "mxn" => "$" + figure,
@@ -108,7 +108,7 @@ public static class CurrencyUtil
     /// <summary>Why ParseTyped refused a text, in words for the price field.</summary>
     public static string TypedProblem(string? text, string currency)
     {
-        var code = (currency ?? "").Trim().ToUpperInvariant();
+        var code = currency.Trim().ToUpperInvariant();
         if (string.IsNullOrWhiteSpace(text)) return "Price is required.";
         var dec = Decimals(currency);
         var example = TypedText(1250 * (uint)Unit(dec) / 100, currency);

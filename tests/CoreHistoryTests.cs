@@ -1,0 +1,51 @@
+using ManagerDesktop.Models;
+using ManagerDesktop.Services;
+using Xunit;
+
+namespace ManagerDesktop.Tests;
+
+[Collection(CoreStatics.Name)]
+public class CoreHistoryTests
+{
+    private sealed class Offline : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            throw new HttpRequestException("server down");
+    }
+
+    [Fact]
+    public async Task SyncedOrdersComeBackPagedInTheSortsOrderWhenTheServerIsDown()
+    {
+        const long restaurant = 4242;
+        HistoryLocation.Open(restaurant, "bistro");
+        Assert.StartsWith(AppPaths.HistoryFolder(), LocalDbService.DatabasePath);
+        var t = new DateTime(2025, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+        Order O(string id, int minutes, string paid, long total) => new()
+        {
+            order_id = id, restaurant_id = restaurant, table_name = "T1", status = "completed",
+            payment_status = paid, total = total, created_at = t.AddMinutes(minutes), updated_at = t.AddMinutes(minutes),
+        };
+        LocalDbService.UpsertOrders(new[] { O("a-old-unpaid", 0, "unpaid", 1250), O("b-new-paid", 20, "paid", 999), O("c-new-unpaid", 10, "unpaid", 1) });
+
+        var baseUrl = ApiService.BaseUrl;
+        ApiService.BaseUrl = "http://127.0.0.1:5080";
+        ApiService.UseHandlerForTests(new Offline());
+        try
+        {
+            var first = await OrderSearch.ReadPage(restaurant, "unpaid_first", 0, 2);
+            var second = await OrderSearch.ReadPage(restaurant, "unpaid_first", 1, 2);
+
+            Assert.True(first.ServerUnreachable);
+            Assert.Equal(3, first.Total);
+            // Unpaid before paid, newest first within each.
+            Assert.Equal(new[] { "c-new-unpaid", "a-old-unpaid" }, first.Orders.Select(o => o.order_id));
+            Assert.Equal(new[] { "b-new-paid" }, second.Orders.Select(o => o.order_id));
+            Assert.Equal(1250, first.Orders[1].total);
+        }
+        finally
+        {
+            ApiService.ResetHandlerForTests();
+            ApiService.BaseUrl = baseUrl;
+        }
+    }
+}
