@@ -8,6 +8,7 @@ namespace ManagerDesktop.Tests;
 
 // The stand-in server driven through the program's own client: sign in, a customer's order,
 // and the order found in the search the Orders page reads.
+[Collection(CoreStatics.Name)]
 public class StubClientTests
 {
     [Fact]
@@ -30,5 +31,6 @@ public class StubClientTests
         Assert.Equal(orderId, found.order_id);
         Assert.Equal(2500, found.total);
         Assert.Equal(new List<int> { 1, 0 }, page.groups);
+        ApiService.Token = null;
     }
 }
