@@ -379,7 +379,7 @@ public partial class MainWindow : Window, IAppShell
 
         var dlg = new ConfirmDialog("Unsaved changes",
             "You have unsaved changes. If you leave this page, your changes will be lost.",
-            "Leave Without Saving", "Stay", highlight: true);
+            "Leave Without Saving", "Stay", isDanger: true);
         await dlg.ShowDialog(this);
 
         return dlg.Confirmed;
@@ -398,7 +398,7 @@ public partial class MainWindow : Window, IAppShell
                 ? "Your service is inactive. Please go to the Services page to subscribe service."
                 : "You have not started service. Please go to the Services page to start your 30-day free trial.";
 
-            var dlg = new ConfirmDialog("Service Unavailable", msg, "Go to Services", "Close", highlight: false);
+            var dlg = new ConfirmDialog("Service Unavailable", msg, "Go to Services", "Close", isDanger: false);
             await dlg.ShowDialog(this);
 
             if (dlg.Confirmed && await MayLeavePage())
@@ -419,7 +419,7 @@ public partial class MainWindow : Window, IAppShell
         }
         else
         {
-            var dlg = new ConfirmDialog("Sign Out", "Are you sure you want to sign out?", "Confirm", "Cancel", highlight: false);
+            var dlg = new ConfirmDialog("Sign Out", "Are you sure you want to sign out?", "Confirm", "Cancel", isDanger: false);
             await dlg.ShowDialog(this);
             if (!dlg.Confirmed) return;
         }
@@ -435,7 +435,7 @@ public partial class MainWindow : Window, IAppShell
             return;
         _signedOut = true;
 
-        ApiService.Logout(redirect: false);
+        ApiService.Logout();
         AuthService.Logout();
         var login = new LoginWindow();
         if (!string.IsNullOrWhiteSpace(notice))

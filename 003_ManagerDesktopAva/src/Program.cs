@@ -13,7 +13,7 @@ internal static class Program
         // setup below.
         Velopack.VelopackApp.Build().Run();
         AppUpdates.Configure("IxraVia Management", "management");
-        MicrosoftStore.ReopenAfterUpdate();
+        MicrosoftStore.ReopenAfterUpdate("");
 
         // Matched exactly and case-sensitively; when both flags are given, the factory prefers the
         // spike window.

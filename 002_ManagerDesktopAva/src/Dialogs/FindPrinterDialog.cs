@@ -24,6 +24,7 @@ public partial class FindPrinterDialog : DialogBase {
     private readonly TextBlock _status;
     private readonly ListBox _found;
     private readonly TextBlock _err;
+    private readonly Button _use;
     private readonly List<PrinterProbe.Candidate> _candidates = new();
 
     private CancellationTokenSource? _cts;

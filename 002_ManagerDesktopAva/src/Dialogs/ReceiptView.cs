@@ -30,6 +30,9 @@ internal partial class ReceiptView : DialogBase
     private readonly TextBlock _qrNote;
     private readonly Border _paper;
     private readonly TextBlock _status;
+    private readonly Button _print;
+    private readonly Button _qrButton;
+    private readonly Button _download;
 
     private ReceiptResponse _data;
     /// <summary>

@@ -54,6 +54,7 @@ public partial class TakeawayRushDialog : DialogBase
     private readonly List<Control> _pressable = [];
     private readonly TextBlock _note;
     private readonly TextBlock _err;
+    private readonly Button _yes;
     private bool _saving;
 
     public TakeawayPause Pause { get; private set; } = new();

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using ManagerDesktop.Ava.Dialogs;
-using ManagerDesktop.Ava.Services;
 
 namespace ManagerDesktop.Ava.Pages;
 

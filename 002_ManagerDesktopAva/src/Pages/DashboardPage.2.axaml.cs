@@ -327,7 +327,7 @@ public partial class DashboardPage : UserControl
         {
             Header = "Order ID",
             Width = new DataGridLength(110),
-            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildOrderIdCell()),
+            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildShortIdCell()),
         });
         GridOrders.Columns.Add(new DataGridTextColumn
         {
@@ -351,7 +351,7 @@ public partial class DashboardPage : UserControl
         {
             Header = "Status",
             Width = new DataGridLength(120),
-            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildStatusCell()),
+            CellTemplate = new FuncDataTemplate<object>((_, _) => BuildStatusBadge()),
         });
         GridOrders.Columns.Add(new DataGridTextColumn
         {

@@ -6,11 +6,8 @@ using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using ManagerDesktop.Controls;
 using ManagerDesktop;
-using ManagerDesktop.Helpers;
 using ManagerDesktop.Models;
-using ManagerDesktop.ViewModels;
 using System;
 using System.Threading.Tasks;
 

@@ -17,6 +17,7 @@ public partial class DashboardPage : UserControl
     private string? _activeFilter;
     private static readonly int[] HistoryPeriods = { 30, 90, 365 };
     private bool _historyReady;
+    private Button[] _orderBtns;
 
     public DashboardPage()
     {

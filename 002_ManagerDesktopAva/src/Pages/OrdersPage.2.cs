@@ -80,7 +80,7 @@ namespace ManagerDesktop.Ava.Pages
             }, "BtnCompleteAll");
             BtnCompleteAll.Classes.Add("ghost");
             BtnCompleteAll.Classes.Add("small");
-            BtnCompleteAll.Click += OnCompleteAll;
+            BtnCompleteAll.Click += (_, _) => ConfirmComplete();
             headerActions.Children.Add(BtnCompleteAll);
 
             var titles = new StackPanel();

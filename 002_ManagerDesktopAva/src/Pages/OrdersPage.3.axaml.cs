@@ -187,9 +187,9 @@ public partial class OrdersPage : UserControl
         flow.Children.Add(actions);
 
         actions.Children.Add(MakeRowButton("Force Kitchen Print", OnForcePrint, new Binding("CanForcePrint")));
-        actions.Children.Add(MakeRowButton("Cancel Kitchen Print", OnDontPrint, new Binding("CanDontPrint")));
+        actions.Children.Add(MakeRowButton("Cancel Kitchen Print", OnPrintOrder, new Binding("CanDontPrint")));
         actions.Children.Add(MakeRowButton("Kitchen Reprint", OnReprint, new Binding("CanReprint")));
-        actions.Children.Add(MakeRowButton("Show receipt", OnShowReceipt, PaidBinding()));
+        actions.Children.Add(MakeRowButton("Show receipt", OnReceiptOrder, PaidBinding()));
 
         var total = new TextBlock
         {
@@ -243,7 +243,7 @@ public partial class OrdersPage : UserControl
         // A fresh refund row is built for each item in the refunds list.
         var refundList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildRefundRow())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildRefundText())
         };
         // Binding paths must match the item's property names exactly, including case. This one and
         // "payment_status" are lowercase.

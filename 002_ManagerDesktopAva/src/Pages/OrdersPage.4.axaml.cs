@@ -2,17 +2,11 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using ManagerCore.DataModel;
 
 namespace ManagerDesktop.Ava.Pages;
 
 public partial class OrdersPage : UserControl
 {
-  public OrdersPage()
-  {
-    this.InitializeComponent();
-  }
-
   private Control BuildRefundText()
   {
     var text = new TextBlock

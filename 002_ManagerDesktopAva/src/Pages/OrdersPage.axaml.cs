@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ManagerDesktop.Models;
@@ -279,16 +280,6 @@ namespace ManagerDesktop.Ava.Pages
         private async void OnReprint(object? s, global::Avalonia.Interactivity.RoutedEventArgs e) =>
             await SendTicket(s, ApiService.ReprintOrder, "Kitchen Reprint");
 
-        private async void OnDontPrint(object? s, global::Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            var o = (s as Control)?.Tag as Order; if (o == null) return;
-            var name = o.order_number.HasValue ? "Order #" + o.order_number.Value : string.IsNullOrEmpty(o.Ref) ? "this order" : "Order " + o.Ref;
-            var ok = await MessageDialog.Confirm(this, name + " will not be printed by the kitchen.\n\nUse this when the order is already with the customer.", "Don't Print", "Don't Print", System.Array.Empty<string>(), false);
-            if (!ok) return;
-            try { await ApiService.CancelAutoPrintOrder(o.order_id); await Load(); }
-            catch (Exception ex) { await MessageDialog.Info(this, ex.Message, "Can't change that"); }
-        }
-
         /// <summary>After a confirmation, send a kitchen ticket through the server and
         /// reload the page.</summary>
         private async Task SendTicket(object? s, Func<string, Task> send, string title)
@@ -301,69 +292,6 @@ namespace ManagerDesktop.Ava.Pages
             if (!ok) return;
             try { await send(o.order_id); await Load(); }
             catch (Exception ex) { await MessageDialog.Info(this, ex.Message, "Can't print that"); }
-        }
-        private async void OnCompleteAll(object? s, global::Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            var rows = (OrderList.ItemsSource as IEnumerable<Order> ?? Enumerable.Empty<Order>())
-                .Where(o => !o.IsCompleted).ToList();
-            // With nothing incomplete on the page, no dialog is shown.
-            if (rows.Count == 0) return;
-            // One page is not all of them — so the wording does not call a page of rows "all".
-            var more = rows.Count >= PageSize
-                ? "\nThis page holds only " + rows.Count + " of the " + TxtCount.Text.Split('.')[0].Replace("Orders ", "") + " orders — it may include rows that are already complete."
-                : "";
-            bool yes = await MessageDialog.Confirm(this,
-                $"Mark {rows.Count} incomplete orders on this page as complete?{more}", "Complete All");
-            if (!yes) return;
-            // Failures are counted, not thrown, so one bad order does not stop the rest.
-            var (ok, failed) = await OrderSearch.CompleteMany(rows.Select(o => o.order_id));
-            var what = ok > 0
-                ? $"Marked {ok} orders as complete." + (failed > 0 ? $" {failed} could not — reload and try again." : "")
-                : "None of them could be marked complete.";
-            await MessageDialog.Info(this, what, "Complete All");
-            // The audit entry is written even when none succeeded, and records both counts.
-            await AuditService.Log("mark_orders_completed",
-                new Dictionary<string, object?> { ["orders_marked"] = ok, ["orders_failed"] = failed });
-            await Load();
-        }
-        /// <summary>Needs the built-receipt payload, which this list does not hold — it is
-        /// fetched on demand, and the button waits on it.</summary>
-        private async void OnShowReceipt(object? s, global::Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            if (s is not Button b) return;
-            var order = b.DataContext as Order; if (order == null) return;
-            // The button stays disabled while the order is fetched and printed, so a second click
-            // cannot start another request. The finally also runs on the early return below.
-            b.IsEnabled = false;
-            try
-            {
-                var root = await ApiService.GetOrder(order.order_id);
-                // An order without a built payload cannot be reprinted here, so the user is told
-                // why instead.
-                var payload = root?.Get("receipt_print_payload").str;
-                if (string.IsNullOrEmpty(payload))
-                {
-                    await MessageDialog.Info(this,
-                        "No receipt for this order on the server. It may be older than 90 days, or the restaurant's printing setup does not build one.",
-                        "Receipt reprint");
-                    return;
-                }
-                var r = await ReprintService.Reprint(PrintUseCase.Receipt, order.order_id, new List<string>(), payload);
-                // Outcomes without a case of their own fall to the last arm, which shows the
-                // service's summary.
-                var msg = r.Outcome switch
-                {
-                    "success" => "The cashier receipt has been sent to the printer.",
-                    "fallback" => $"Set up on this computer: {r.Summary}\n\nThe local print was tried after the server could not take it.",
-                    "blocked" => $"The server refused this one: {r.Summary}",
-                    "no_job" => "Nothing was sent. Use Force Kitchen Print to send it to the server's printers instead.",
-                    _ => $"{r.Summary}\n\nUse Force Kitchen Print to send it to the server's printers instead.",
-                };
-                await MessageDialog.Info(this, msg, r.T("reprint.title"));
-
-            }
-            catch (Exception ex) { await MessageDialog.Info(this, ex.Message, "Cannot print"); }
-            finally { b.IsEnabled = true; }
         }
 
         // ---- day & sort ----------------------------------------------------
@@ -549,7 +477,7 @@ namespace ManagerDesktop.Ava.Pages
             {
                 switch (HistoryLocation.Inspect(chosen))
                 {
-                    case HistoryLocation.Plan.CloudFolder:
+                    case HistoryLocation.Plan.CloudSynced:
                         var backup = new ConfirmDialog("Cloud folder",
                             "That folder is kept in sync with cloud storage, which can corrupt a live database.\n\n" +
                             "Save a backup copy there instead? The history itself stays where it is.",
@@ -561,18 +489,18 @@ namespace ManagerDesktop.Ava.Pages
                         var snap = HistoryLocation.Snapshot(chosen);
                         await MessageDialog.Info(this, "A copy was saved as\n" + snap, "Backup saved");
                         return;
-                    case HistoryLocation.Plan.Conflict:
+                    case HistoryLocation.Plan.FolderHasHistory:
                         var pick = new ConfirmDialog("History already there",
                             "That folder already holds this restaurant's order history.\n\n" +
                             "Use the one that is already there? Choosing Replace puts this computer's history there instead " +
                             "(the old file is kept beside it, renamed).",
                             "Use the one there", "Replace it");
                         await pick.ShowDialog(this);
-                        HistoryLocation.Set(chosen, pick.Confirmed ? HistoryLocation.Choice.CreateNew : HistoryLocation.Choice.Use);
+                        HistoryLocation.Set(chosen, pick.Confirmed ? HistoryLocation.Choice.UseExisting : HistoryLocation.Choice.MoveHistory);
                         break;
                     default:
                         // The remaining plans just switch to the chosen folder.
-                        HistoryLocation.Set(chosen, HistoryLocation.Choice.Use);
+                        HistoryLocation.Set(chosen, HistoryLocation.Choice.MoveHistory);
                         break;
                 }
 

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 
 using Avalonia.Input;
-using ManagerDesktop.Ava.ViewModels;
 
 namespace ManagerDesktop.Ava.Pages;
 

@@ -155,6 +155,7 @@ public partial class SoldOutAllDialog : Dialogs.DialogBase
     // Everything that must lock while the request is out, so a second tap
     // cannot fire another one.
     private readonly List<Avalonia.Controls.Control> _pressable = new();
+    private Button? _confirm;
     private bool _saving;
 
     /// <summary>The dishes that changed, once the API has answered.</summary>

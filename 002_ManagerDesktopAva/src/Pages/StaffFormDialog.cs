@@ -2,7 +2,6 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using ManagerCore.Models;
 using ManagerDesktop.Ava.Dialogs;
 using ManagerDesktop.Services;
 using ManagerDesktop.Models;
