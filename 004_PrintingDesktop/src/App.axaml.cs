@@ -31,7 +31,7 @@ namespace PrintingDesktop
         public override void OnFrameworkInitializationCompleted()
         {
             // Catch everything so the app never dies unseen.
-            ManagerDesktop.Ava.CrashGuard.InstallUiHandler();
+            ManagerDesktop.CrashGuard.InstallUiHandler();
 
             StartupError = DesktopStartup.Run();
             AppUpdates.Start();

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
-using ManagerApp.Shared;
 using ManagerDesktop;
 using ManagerDesktop.Models;
 using ManagerDesktop.Services;
@@ -82,8 +81,9 @@ public partial class LoginWindow : Window
             if (user.restaurant_id != 0)
                 WsService.Start(user.restaurant_id);
 
-            // Not awaited, so the main window opens without waiting for printer detection.
-            _ = PrinterProbe.Start();
+            // The probe loop runs in the background, so the main window opens without waiting for
+            // printer detection.
+            PrinterProbe.Start();
 
             UnattendedPrinting.EnsureArmed();
 

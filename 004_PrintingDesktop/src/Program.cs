@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls;
 using Avalonia.Threading;
+using ManagerDesktop;
 using ManagerDesktop.Ava;
 using ManagerDesktop.Ava.Dialogs;
 using ManagerDesktop.Services;
