@@ -50,6 +50,8 @@ public class PrinterSetupDialog : DialogBase
         panel.Children.Add(_enabled);
         panel.Children.Add(DialogParts.Rule());
 
+        // A test result is about the printer it went to, not a newly chosen one.
+        _picker.ChoiceChanged += () => _testStatus.Text = "";
         panel.Children.Add(_picker);
         panel.Children.Add(DialogParts.Rule());
 
