@@ -42,12 +42,13 @@ public partial class ConfirmDialog : DialogBase
     }
 
     /// <summary>
-    /// Null when the key is missing or the resource is not a brush.
+    /// Null when the key is missing or the resource is not a brush. Called from the constructor,
+    /// before the dialog has a parent, so the application's resources are asked as well.
     /// </summary>
     private IBrush? Res(string key)
     {
         if (this.TryFindResource(key, out var o)) return o as IBrush;
-        return null;
+        return Avalonia.Application.Current?.FindResource(key) as IBrush;
     }
 
     private void OnYes(object? sender, RoutedEventArgs e) { Confirmed = true;  Close(true);  }
