@@ -11,6 +11,7 @@ using Xunit;
 namespace ManagerDesktop.Tests;
 
 // The manager program from its sign-in window, against the stand-in server.
+[Collection(CoreStatics.Name)]
 public sealed class ManagerShellTests : IAsyncLifetime
 {
     readonly List<Window> _opened = new();
@@ -24,6 +25,8 @@ public sealed class ManagerShellTests : IAsyncLifetime
         Dispatcher.UIThread.UnhandledException += OnEscaped;
         AppShell.Current = null;
         AuthService.CurrentUser = null;
+        // AppPaths falls back to a relative folder when the data home does not exist yet.
+        Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!);
     }
 
     public Task InitializeAsync() => Task.CompletedTask;

@@ -23,6 +23,9 @@ public static class TestApp
 
     public static AppBuilder BuildAvaloniaApp()
     {
+        // The App reads the data folder as it starts; AppPaths falls back to a relative folder
+        // when the data home does not exist yet.
+        Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!);
         DesktopStartup.BuiltInUrl = DesktopStartup.ReadBuiltInUrl(typeof(ManagerDesktop.Ava.Program).Assembly);
         return AppBuilder.Configure<ManagerDesktop.Ava.App>()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions());
