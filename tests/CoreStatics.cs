@@ -1,9 +1,6 @@
 using ManagerDesktop.Services;
 using Xunit;
 
-// Process-wide state (env vars, ApiService, the Avalonia headless app) is shared, so tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ManagerDesktop.Tests;
 
 /// <summary>
