@@ -190,6 +190,8 @@ public static class Api
                 var (until, rest) = st.Until(len);
                 st.Pause = len == "off" ? new(false, null, false) : new(true, until, rest);
                 st.Hub.Broadcast("takeaway_pause_changed", st.Pause);
+                // Pausing or resuming ends busy, as the program expects (TakeawayRushDialog).
+                if (st.Busy.busy) { st.Busy = new(false, 0, null, false); st.Hub.Broadcast("takeaway_busy_changed", st.Busy); }
                 return Ok(st.Pause);
             }
         });
@@ -205,6 +207,8 @@ public static class Api
                 var (until, rest) = st.Until(len);
                 st.Busy = len == "off" ? new(false, 0, null, false) : new(true, minutes, until, rest);
                 st.Hub.Broadcast("takeaway_busy_changed", st.Busy);
+                // Setting busy ends a pause, as the program expects (TakeawayRushDialog).
+                if (st.Pause.paused) { st.Pause = new(false, null, false); st.Hub.Broadcast("takeaway_pause_changed", st.Pause); }
                 return Ok(st.Busy);
             }
         });

@@ -57,8 +57,8 @@ public partial class TakeawayRushDialog : DialogBase
     private readonly Button _yes;
     private bool _saving;
 
-    public TakeawayPause Pause { get; private set; } = new();
-    public TakeawayBusy Busy { get; private set; } = new();
+    public TakeawayPause? Pause { get; private set; }
+    public TakeawayBusy? Busy { get; private set; }
 
     public TakeawayRushDialog(Kind kind, TakeawayPause pause, TakeawayBusy busy, string stateText)
     {
