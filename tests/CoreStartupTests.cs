@@ -50,6 +50,7 @@ public class CoreStartupTests
     {
         using var printer = new TcpListener(IPAddress.Parse("127.0.0.77"), 9100);
         printer.Start();
+        var before = Environment.GetEnvironmentVariable("PRINTER_SCAN_NETWORK");
         try
         {
             Environment.SetEnvironmentVariable("PRINTER_SCAN_NETWORK", null);
@@ -61,7 +62,7 @@ public class CoreStartupTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("PRINTER_SCAN_NETWORK", null);
+            Environment.SetEnvironmentVariable("PRINTER_SCAN_NETWORK", before);
         }
     }
 }

@@ -29,6 +29,7 @@ public sealed class ReceiptPrinterJobsTests : IAsyncLifetime
     {
         // The list starts empty, as on a computer that never saved one.
         ReceiptPrinters.Load(_folder);
+        AppShell.Current = null;
         _stub = await StubHost.StartAsync("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"),
             Directory.CreateTempSubdirectory("stub-printed").FullName);
         lock (_stub.State.Gate) _stub.State.ServiceStatus = "active";
