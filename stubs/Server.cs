@@ -905,7 +905,7 @@ public static class Api
                 // Paid online by card: the app can refund it.
                 if (Bool(b, "paid") == true)
                 {
-                    o.payment_status = "paid"; o.paid_amount = o.total; o.paid_at = now; o.refund_method = "card";
+                    o.payment_status = "paid"; o.paid_amount = o.total; o.paid_at = o.created_at; o.refund_method = "card";
                     st.Recompute(o);
                 }
                 o.updated_at = now;

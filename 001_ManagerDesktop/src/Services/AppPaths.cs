@@ -14,12 +14,13 @@ public static class AppPaths
 
     /// <summary>
     /// The per-user local application data folder plus <see cref="FolderName"/>, created when
-    /// missing. Read each time rather than cached, so a FolderName set later still counts.
+    /// missing (both: without Create a missing base folder reads as "" and the path turns relative).
+    /// Read each time rather than cached, so a FolderName set later still counts.
     /// </summary>
     public static string DataFolder()
     {
         var folder = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), FolderName);
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), FolderName);
         Directory.CreateDirectory(folder);
         return folder;
     }

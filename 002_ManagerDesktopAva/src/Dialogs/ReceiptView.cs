@@ -53,7 +53,7 @@ internal partial class ReceiptView : DialogBase
         _text = new TextBlock
         {
             Text = "Loading…",
-            FontFamily = new FontFamily("Consolas, Menlo, monospace"),
+            FontFamily = new FontFamily("Consolas, Menlo, DejaVu Sans Mono, monospace"),
             FontSize = 12,
             Foreground = new SolidColorBrush(Color.Parse("#111111")),
             TextWrapping = TextWrapping.NoWrap
