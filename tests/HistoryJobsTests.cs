@@ -44,8 +44,11 @@ public sealed class HistoryJobsTests : JobsTestBase
         await LocalDbService.SyncOrders(user.restaurant_id);
         var missed = await Place("item-curry", 1, day.AddMinutes(10));
         lock (Stub.State.Gate)
+        {
             foreach (var o in Stub.State.Orders.Where(o => o.order_id == missed || o.order_id == changed))
-                (o.status, o.updated_at) = (o.order_id == changed ? "cancelled" : o.status, DateTime.UtcNow.AddHours(-1));
+                o.updated_at = DateTime.UtcNow.AddHours(-1);
+            Stub.State.Orders.Single(o => o.order_id == changed).status = "cancelled";
+        }
         LocalDbService.ResetSyncThrottleForTests();
         await LocalDbService.SyncOrders(user.restaurant_id);
         Assert.Null(LocalDbService.GetOrder(missed));
