@@ -136,6 +136,8 @@ public abstract class JobsTestBase : IAsyncLifetime
         AuthService.CurrentUser = null;
         ApiService.Token = null;
         if (Stub != null) await Stub.DisposeAsync();
+        LocalDbService.CloseConnections();
+        try { Directory.Delete(Temp, true); } catch { }
     }
 }
 
