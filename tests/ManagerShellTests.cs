@@ -1,9 +1,12 @@
+using System.Net.Http.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using ManagerDesktop;
 using ManagerDesktop.Ava;
+using ManagerDesktop.Ava.Dialogs;
 using ManagerDesktop.Services;
 using StubServer;
 using Xunit;
@@ -156,6 +159,118 @@ public sealed class ManagerShellTests : IAsyncLifetime
         Assert.Empty(_escaped);
     }
 
+    // The same account signing in on another device, as the stand-in sees a second device.
+    async Task SignInElsewhere(bool force)
+    {
+        using var http = new HttpClient();
+        var r = await http.PostAsJsonAsync(_stub!.BaseUrl + "/auth/login/desktop", new
+        {
+            email = "manager@example.com", password = "manager-pass",
+            app_type = "windows", device_name = "FRONT-DESK-PC", device_id = "other-device", force,
+        });
+        r.EnsureSuccessStatusCode();
+    }
+
+    async Task<LoginWindow> SignedOut(MainWindow main)
+    {
+        await Until(() => !main.IsVisible);
+        Assert.Null(AuthService.CurrentUser);
+        return _opened.OfType<LoginWindow>().Last(w => w.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task SignInAnywayTakesOverFromTheOtherDevice()
+    {
+        var form = await Start();
+        await SignInElsewhere(force: false);
+        form.TxtEmail.Text = "manager@example.com";
+        form.TxtPassword.Text = "manager-pass";
+        Click(form.BtnLogin);
+        await Until(() => form.ConflictBox.IsVisible);
+
+        Assert.Equal("This account is already signed in on another device.", form.TxtConflict.Text);
+        Assert.Single(form.ConflictList.ItemsSource!.Cast<object>());
+        Assert.False(form.BtnLogin.IsVisible);
+        Click(form.BtnConflictConfirm);
+        await Until(() => AppShell.Current is MainWindow);
+    }
+
+    [AvaloniaFact]
+    public async Task SessionClosedByTheServerSignsOutWithItsNotice()
+    {
+        var main = await SignInAsManager();
+        await Until(() => main.TxtRestaurantName.Text == "Harbour Kitchen");
+        await SignInElsewhere(force: true);
+        // The next signed-in request is refused.
+        Click(main.BtnDashboard);
+
+        var login = await SignedOut(main);
+        Assert.Equal("This account signed in on another device, so this sign-in was closed.", login.Form.TxtError.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task StoppedServiceSignsOutWithItsNotice()
+    {
+        var connected = false;
+        Action up = () => connected = true;
+        WsService.OnConnected += up;
+        try
+        {
+            var main = await SignInAsManager();
+            await Until(() => connected);
+            using var http = new HttpClient();
+            (await http.PostAsJsonAsync(_stub!.BaseUrl + "/_test/service-stopped", new { })).EnsureSuccessStatusCode();
+
+            var login = await SignedOut(main);
+            Assert.Equal("This restaurant's service has stopped.", login.Form.TxtError.Text);
+        }
+        finally { WsService.OnConnected -= up; }
+    }
+
+    [AvaloniaFact]
+    public async Task HelpMenuShowsTheVersionAndCannotUpdateACopyNotInstalled()
+    {
+        var window = TopLevel.GetTopLevel(await Start())!;
+        var bar = window.GetVisualDescendants().OfType<HelpMenuBar>().Single();
+        var version = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../002_ManagerDesktopAva/version.txt")).Trim();
+
+        foreach (var item in new[] { bar.VersionInfoItem, bar.UpdateItem })
+        {
+            item.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.MenuItem.ClickEvent));
+            UpdateDialog? dialog = null;
+            await Until(() => (dialog = window.GetVisualDescendants().OfType<UpdateDialog>().SingleOrDefault()) != null);
+
+            Assert.Contains("Version " + version, dialog!.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? ""));
+            Assert.Equal("This copy was not installed with the installer, so it cannot update itself.", dialog.StatusText);
+            Assert.True(dialog.ShowsLink);
+            Assert.Equal(new[] { "Close" }, dialog.ButtonLabels);
+            dialog.Press("Close");
+            await Until(() => !window.GetVisualDescendants().OfType<UpdateDialog>().Any());
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task StartPageFromTheCommandLineOpensAfterSignIn()
+    {
+        App.StartPage = "Stat";
+        var main = await SignInAsManager();
+        Assert.IsType<ManagerDesktop.Ava.Pages.StatPage>(main.ContentArea.Content);
+    }
+
+    [AvaloniaFact]
+    public void ExceptionEscapingTheUiIsWrittenToTheCrashLog()
+    {
+        var log = Path.Combine(AppPaths.DataFolder(), "crash.log");
+        File.Delete(log);
+        // The App installed CrashGuard's UI handler as it started.
+        Dispatcher.UIThread.Post(() => throw new InvalidOperationException("crash guard check"));
+        Dispatcher.UIThread.RunJobs();
+
+        var text = File.ReadAllText(log);
+        Assert.Contains("an exception escaped a UI callback; the app carried on", text);
+        Assert.Contains("InvalidOperationException: crash guard check", text);
+    }
+
     public async Task DisposeAsync()
     {
         Dispatcher.UIThread.UnhandledException -= OnEscaped;
@@ -164,6 +279,7 @@ public sealed class ManagerShellTests : IAsyncLifetime
         if (AppShell.Current is Window main) main.Close();
         AuthService.CurrentUser = null;
         ApiService.Token = null;
+        App.StartPage = "";
         if (_stub != null) await _stub.DisposeAsync();
     }
 }
