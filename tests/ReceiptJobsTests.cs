@@ -168,7 +168,9 @@ public sealed class ReceiptJobsTests : JobsTestBase
         Pick = Path.Combine(Temp, "saved.pdf");
         Click(ButtonIn(receipt, "Download"));
         await Until(() => TextOf(receipt).Contains("Saved saved.pdf."));
-        var pdf = File.ReadAllText(Pick);
+        // The status shows before the view's stream is disposed, which the file's lock outlasts.
+        string pdf = "";
+        await Until(() => { try { pdf = File.ReadAllText(Pick); return true; } catch (IOException) { return false; } });
         Assert.StartsWith("%PDF", pdf);
         return pdf;
     }
