@@ -54,7 +54,7 @@ public static class PublicUrls
         => $"{Store(restaurantUrl)}/menu/{tableId}";
 
     /// <summary>
-    /// Scheme and host of the API URL: "https://qr.example.com".
+    /// Scheme, host and any non-default port of the API URL: "https://qr.example.com".
     ///
     /// Empty when no API URL is set or it is not an absolute URL.
     /// </summary>
@@ -67,7 +67,7 @@ public static class PublicUrls
                 return "";
 
             return Uri.TryCreate(raw, UriKind.Absolute, out var uri)
-                ? uri.Scheme + "://" + uri.Host
+                ? uri.GetLeftPart(UriPartial.Authority)
                 : "";
         }
     }
