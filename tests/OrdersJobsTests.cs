@@ -31,6 +31,10 @@ public sealed class OrdersJobsTests : IAsyncLifetime
         Dispatcher.UIThread.UnhandledException += OnEscaped;
         AppShell.Current = null;
         AuthService.CurrentUser = null;
+        // Another test may have left this process printing as a print agent, which would print
+        // the tickets the orders here expect to be waiting.
+        WsService.PrintAgentEnabled = false;
+        WsService.OnPrintJob = null;
     }
 
     void OnEscaped(object? s, DispatcherUnhandledExceptionEventArgs e) => _escaped.Add(e.Exception);
@@ -131,6 +135,21 @@ public sealed class OrdersJobsTests : IAsyncLifetime
         else Click(Dialog<MessageDialogView>(main).GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Yes"));
     }
 
+    async Task<RefundDialog> OpenRefund(MainWindow main, OrderDetailsPage page)
+    {
+        Click(page.BtnRefund);
+        await Until(() => main.GetVisualDescendants().OfType<RefundDialog>().Any());
+        return Dialog<RefundDialog>(main);
+    }
+
+    // Types the amount and presses Refund: the dialog's complaint, or "" when it took the amount.
+    static string Submit(RefundDialog dialog, string amount)
+    {
+        dialog.GetVisualDescendants().OfType<TextBox>().Single().Text = amount;
+        Click(dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "BtnRefund"));
+        return dialog.Amount is null ? dialog.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Name == "TxtError").Text! : "";
+    }
+
     // ---- the jobs ------------------------------------------------------------------------------
 
     [AvaloniaFact]
@@ -187,13 +206,13 @@ public sealed class OrdersJobsTests : IAsyncLifetime
         bool connected = false;
         Action onConnected = () => connected = true;
         WsService.OnConnected += onConnected;
-        var main = await SignIn();
-        // 110 orders, eight hours apart, the newest a day ago.
-        var placed = new List<Order>();
-        for (int i = 0; i < 110; i++)
-            placed.Add(await Place(new { table_id = "table-1", created_at = At(DateTime.UtcNow.Date.AddDays(-1).AddHours(-8 * i)), items = new[] { Line("item-soup", 1) } }));
         try
         {
+            var main = await SignIn();
+            // 110 orders, eight hours apart, the newest a day ago.
+            var placed = new List<Order>();
+            for (int i = 0; i < 110; i++)
+                placed.Add(await Place(new { table_id = "table-1", created_at = At(DateTime.UtcNow.Date.AddDays(-1).AddHours(-8 * i)), items = new[] { Line("item-soup", 1) } }));
             var page = await PageOf<OrdersPage>(main, main.BtnOrders);
             await Until(() => Rows(page).Count == 100 && connected);
             Assert.True(page.PagerTop.IsVisible);
@@ -228,10 +247,10 @@ public sealed class OrdersJobsTests : IAsyncLifetime
     public async Task KitchenPrintActionsChangeTheRowsPrintState()
     {
         // Placed while no print agent is connected, so its ticket waits. The kitchen printer
-        // listens on an address of this test's own, which no other run's stand-in holds.
+        // listens on an address of this test's own, which no other stand-in run holds.
         await StartStub();
-        Assert.True(_stub.StartPrinter("127.0.0.21:9100"));
-        lock (_stub.State.Gate) _stub.State.Printers.Single().address = "127.0.0.21:9100";
+        Assert.True(_stub.StartPrinter("127.0.0.21:9101"));
+        lock (_stub.State.Gate) _stub.State.Printers.Single().address = "127.0.0.21:9101";
         var order = await Place(new { table_id = "table-1", items = new[] { Line("item-soup", 1) } });
         Assert.Equal("pending", order.print_status);
         // This computer prints the tickets, as the printing app does, to the stand-in printer.
@@ -270,7 +289,7 @@ public sealed class OrdersJobsTests : IAsyncLifetime
         Click(page.BtnCompleteAll);
         await Until(() => main.GetVisualDescendants().OfType<ConfirmDialog>().Any());
         Assert.StartsWith("Orders to complete: 3", Dialog<ConfirmDialog>(main).TxtMessage.Text);
-        Click(Dialog<ConfirmDialog>(main).BtnYes);
+        await Confirm(main);
         await Until(() => page.TxtCompleteAll.Text == "Orders completed: 3");
         await Until(() => Rows(page).All(o => o.status == "completed"));
         Assert.True(page.BtnCompleteAll.IsEnabled);
@@ -294,30 +313,28 @@ public sealed class OrdersJobsTests : IAsyncLifetime
         main.Navigate("OrderDetails", card.order_id, "Orders");
         page = (OrderDetailsPage)main.ContentArea.Content!;
         await Until(() => page.BtnRefund.IsVisible);
-        Click(page.BtnRefund);
-        await Until(() => main.GetVisualDescendants().OfType<RefundDialog>().Any());
-        var dialog = Dialog<RefundDialog>(main);
-        var amount = dialog.GetVisualDescendants().OfType<TextBox>().Single();
-        var refund = dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "BtnRefund");
-        amount.Text = CurrencyUtil.TypedText((uint)card.total + 1, CurrencyUtil.Current);
-        Click(refund);
-        Assert.StartsWith("At most", dialog.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Name == "TxtError").Text);
-        amount.Text = "5.00";
-        Click(refund);
+        var dialog = await OpenRefund(main, page);
+        Assert.StartsWith("At most", Submit(dialog, CurrencyUtil.TypedText((uint)card.total + 1, CurrencyUtil.Current)));
+        Assert.Equal("", Submit(dialog, "5.00"));
         await Until(() => page.TxtRefunded.Text == "$5.00" && page.RefundList.IsVisible);
         Assert.Equal("Refunded $5.00.", page.TxtRefundMsg.Text);
         Assert.Equal(500, Assert.Single((IEnumerable<OrderRefund>)page.RefundList.ItemsSource!).amount);
 
-        Button DishButton(string name, string text) => page.DishList.GetVisualDescendants().OfType<Button>()
-            .First(b => b.IsVisible && (string?)b.Content == text && ((DishRow)b.Tag!).ItemName == name);
+        Button? DishButton(string name, string text) => page.DishList.GetVisualDescendants().OfType<Button>()
+            .FirstOrDefault(b => b.IsEffectivelyVisible && (string?)b.Content == text && ((DishRow)b.Tag!).ItemName == name);
+        async Task ClickDish(string name, string text)
+        {
+            await Until(() => DishButton(name, text) != null);
+            Click(DishButton(name, text)!);
+        }
         string Stages(string name) => string.Join(",", ((IEnumerable<DishRow>)page.DishList.ItemsSource!).Where(r => r.ItemName == name).Select(r => r.Status));
 
-        Click(DishButton("Burger", "Cancel"));
+        await ClickDish("Burger", "Cancel");
         await Confirm(main);
         await Until(() => Stages("Burger") == "cancelled");
         Assert.Equal(CurrencyUtil.FormatCents(card.total - 1250), page.TxtTotal.Text);
 
-        Click(DishButton("Tomato Soup", "Complete dish"));
+        await ClickDish("Tomato Soup", "Complete dish");
         await Confirm(main);
         await Until(() => Stages("Tomato Soup") == "waiting,served");
 
@@ -393,18 +410,11 @@ public sealed class OrdersJobsTests : IAsyncLifetime
         var page = (OrderDetailsPage)main.ContentArea.Content!;
         await Until(() => page.BtnRefund.IsVisible);
 
-        Click(page.BtnRefund);
-        await Until(() => main.GetVisualDescendants().OfType<RefundDialog>().Any());
-        var dialog = Dialog<RefundDialog>(main);
-        var amount = dialog.GetVisualDescendants().OfType<TextBox>().Single();
-        var refund = dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "BtnRefund");
         // The dialog offers what is left, and refuses a cent more.
-        Assert.Equal("3.00", amount.Text);
-        amount.Text = "3.01";
-        Click(refund);
-        Assert.Equal("At most $3.00 can be refunded.", dialog.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Name == "TxtError").Text);
-        amount.Text = "3.00";
-        Click(refund);
+        var dialog = await OpenRefund(main, page);
+        Assert.Equal("3.00", dialog.GetVisualDescendants().OfType<TextBox>().Single().Text);
+        Assert.Equal("At most $3.00 can be refunded.", Submit(dialog, "3.01"));
+        Assert.Equal("", Submit(dialog, "3.00"));
         // Refunded in full: nothing is left, so the button goes and the message stays.
         await Until(() => page.TxtNetPaid.Text == "$0.00");
         Assert.False(page.BtnRefund.IsVisible);
