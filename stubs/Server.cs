@@ -635,7 +635,8 @@ public static class Api
                 i.Image = bytes.ToArray();
                 i.ImageType = file.ContentType is { Length: > 0 } t ? t : "application/octet-stream";
                 i.ImageAt = i.updated_at = Now();
-                i.image_url = $"{st.BaseUrl}/media/menu-items/{Uri.EscapeDataString(id)}?v={i.ImageAt.Ticks / TimeSpan.TicksPerSecond}";
+                // A path: the client puts its own BaseUrl in front.
+                i.image_url = $"/media/menu-items/{Uri.EscapeDataString(id)}?v={i.ImageAt.Ticks / TimeSpan.TicksPerSecond}";
                 return Ok(new { i.image_url });
             }
         });

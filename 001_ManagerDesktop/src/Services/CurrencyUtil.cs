@@ -94,7 +94,7 @@ public static class CurrencyUtil
     /// </summary>
     public static long? ParseTyped(string? text, string currency)
     {
-        var t = (text ?? "").Trim();
+        var t = (text ?? "").Trim().Replace(',', '.');
         var dec = Decimals(currency);
         if (!decimal.TryParse(t, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var major))
             return null;
