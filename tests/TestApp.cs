@@ -4,8 +4,6 @@ using Avalonia.Headless;
 using ManagerDesktop.Services;
 
 [assembly: AvaloniaTestApplication(typeof(ManagerDesktop.Tests.TestApp))]
-// ApiService and the signed-in user are process-wide, so tests take turns.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ManagerDesktop.Tests;
 
