@@ -19,7 +19,8 @@ public static class AppPaths
     public static string DataFolder()
     {
         var folder = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), FolderName);
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+                Environment.SpecialFolderOption.DoNotVerify), FolderName);
         Directory.CreateDirectory(folder);
         return folder;
     }
