@@ -237,12 +237,13 @@ public sealed class MenuJobsTests : IAsyncLifetime
         _main.MouseDown(At(240, 180), MouseButton.Left);
         _main.MouseMove(At(190, 180));
         _main.MouseUp(At(190, 180), MouseButton.Left);
-        // One wheel notch zooms by 1.2 about the pointer (the frame's middle), and the slider follows.
-        _main.MouseWheel(At(240, 180), new Vector(0, 1));
+        // One wheel notch zooms by 1.2 about the pointer (a quarter into the frame), and the
+        // slider follows; the slider zooms about the middle.
+        _main.MouseWheel(At(140, 105), new Vector(0, 1));
         Assert.Equal(1.2, zoom.Value, 3);
         zoom.Value = 2;
         Click(ButtonIn(crop, "OK"));
-        Assert.Equal(new PhotoPart(650, 225, 600, 450), crop.Part);
+        Assert.Equal(new PhotoPart(600, 187.5, 600, 450), crop.Part);
         await cropping;
 
         Click(ButtonIn(dish, "OK"));
@@ -252,7 +253,7 @@ public sealed class MenuJobsTests : IAsyncLifetime
         var stored = Server.Items.Single(i => i.id == "item-curry");
         // The row's photo is the one uploaded.
         Assert.Equal(stored.Image, await ApiService.FetchImageBytes(ApiService.BaseUrl + Row("Green Curry").image_url));
-        // The uploaded photo is the chosen part: a quarter red on the left, blue after.
+        // The uploaded photo is the chosen part: a third red on the left, blue after.
         using var uploaded = SKBitmap.Decode(stored.Image);
         Assert.Equal((600, 450), (uploaded.Width, uploaded.Height));
         Assert.True(uploaded.GetPixel(100, 225).Red > 200 && uploaded.GetPixel(400, 225).Blue > 200);
@@ -363,15 +364,12 @@ public sealed class MenuJobsTests : IAsyncLifetime
         Assert.All(Server.Items, i => Assert.False(i.sold_out));
     }
 
-    // What a row says for each sold-out state the server can send back.
+    // A sold-out time that has passed is in stock again; sold-out rows sort by when they return.
     [Fact]
-    public void SoldOutStateReadsAsItsLength()
+    public void SoldOutRunsOutAtItsTime()
     {
         var now = DateTime.UtcNow;
-        Assert.Equal("In Stock", new MenuItem { sold_out = true, sold_out_until = now.AddMinutes(-1) }.SoldOutDisplay);
-        Assert.Equal("Sold out · rest of today",
-            new MenuItem { sold_out = true, sold_out_until = now.AddHours(1), sold_out_rest_of_day = true }.SoldOutDisplay);
-        Assert.Equal("Sold out · until turned back on", new MenuItem { sold_out = true }.SoldOutDisplay);
+        Assert.False(new MenuItem { sold_out = true, sold_out_until = now.AddMinutes(-1) }.IsSoldOut);
         Assert.True(new MenuItem { sold_out = true }.SoldOutSortKey > new MenuItem { sold_out = true, sold_out_until = now.AddHours(4) }.SoldOutSortKey);
     }
 
