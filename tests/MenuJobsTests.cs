@@ -41,7 +41,9 @@ public sealed class MenuJobsTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         (AppShell.Current as Window)?.Close();
-        if (_stub != null) await _stub.DisposeAsync();
+        if (_stub == null) return;
+        await _stub.DisposeAsync();
+        Directory.Delete(_stub.PrintedDir, true);
     }
 
     MenuPage Page => (MenuPage)_main.ContentArea.Content!;
