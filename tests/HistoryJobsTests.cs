@@ -75,6 +75,8 @@ public sealed class HistoryJobsTests : JobsTestBase
         var second = await Place("item-burger", 1);
         LocalDbService.ResetSyncThrottleForTests();
         await LocalDbService.SyncOrders(LocalDbService.RestaurantId);
+        // No later sync may bring the second order into the folder chosen below.
+        await Stub.StopAsync();
         var page = (OrdersPage)Main.ContentArea.Content!;
 
         async Task Choose(string folder, bool useTheOneThere)
