@@ -13,6 +13,8 @@ namespace ManagerDesktop.Tests;
 // server, the history folder, and the statistics drawn from it.
 public sealed class HistoryJobsTests : JobsTestBase
 {
+    public HistoryJobsTests() : base(patience: 15, pickers: true) { }
+
     [AvaloniaFact]
     public async Task FirstSyncFillsTheHistoryAndTheOrdersPageListsItWithTheServerDown()
     {

@@ -1,83 +1,29 @@
-using System.Net.Http.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ManagerDesktop;
 using ManagerDesktop.Ava;
 using ManagerDesktop.Ava.Dialogs;
 using ManagerDesktop.Services;
-using StubServer;
 using Xunit;
 
 namespace ManagerDesktop.Tests;
 
 // The manager program from its sign-in window, against the stand-in server.
 [Collection(CoreStatics.Name)]
-public sealed class ManagerShellTests : IAsyncLifetime
+public sealed class ManagerShellTests : JobsTestBase
 {
-    readonly List<Window> _opened = new();
-    readonly List<Exception> _escaped = new();
-    readonly IDisposable _watch;
-    StubHandle? _stub;
-
-    public ManagerShellTests()
+    async Task<LoginView> Start()
     {
-        _watch = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => _opened.Add(w));
-        Dispatcher.UIThread.UnhandledException += OnEscaped;
-        AppShell.Current = null;
-        AuthService.CurrentUser = null;
-        // AppPaths falls back to a relative folder when the data home does not exist yet.
-        Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!);
+        await StartStub();
+        return OpenLogin();
     }
 
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    void OnEscaped(object? s, DispatcherUnhandledExceptionEventArgs e) => _escaped.Add(e.Exception);
-
-    async Task<LoginView> Start(string service = "none")
+    async Task<MainWindow> SignInAsManager(string? service = null)
     {
-        var printed = Directory.CreateTempSubdirectory("stub-printed").FullName;
-        _stub = await StubHost.StartAsync("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"), printed);
-        // The test's own call: the billing stand-in answers unpaid until told otherwise.
-        lock (_stub.State.Gate) _stub.State.ServiceStatus = service;
-        ApiService.BaseUrl = _stub.BaseUrl;
-        var login = new LoginWindow();
-        login.Show();
-        return login.Form;
-    }
-
-    // The handlers are async void; under the UI thread's own context (not the test runner's) an
-    // exception escaping one reaches Dispatcher.UnhandledException, where the test sees it.
-    static void Click(Button b)
-    {
-        var runner = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
-        try { b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); }
-        finally { SynchronizationContext.SetSynchronizationContext(runner); }
-    }
-
-    async Task Until(Func<bool> done, int seconds = 10)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            Assert.Empty(_escaped);
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
-
-    async Task<MainWindow> SignInAsManager(string service = "none")
-    {
-        var form = await Start(service);
-        form.TxtEmail.Text = "manager@example.com";
-        form.TxtPassword.Text = "manager-pass";
-        Click(form.BtnLogin);
-        await Until(() => AppShell.Current is MainWindow);
-        return (MainWindow)AppShell.Current!;
+        await StartStub(service);
+        return await SignIn();
     }
 
     [AvaloniaFact]
@@ -87,20 +33,14 @@ public sealed class ManagerShellTests : IAsyncLifetime
         await Until(() => main.TxtRestaurantName.Text == "Harbour Kitchen");
         Assert.Equal("Morgan Manager", main.TxtUserName.Text);
         Assert.True(main.BtnStaff.IsVisible);
-        Assert.Empty(_escaped);
+        Assert.Empty(Escaped);
     }
 
     [AvaloniaFact]
     public async Task CashierSignsInToTheCashiersSidebar()
     {
-        var form = await Start();
-        form.RadioCashier.IsChecked = true;
-        form.TxtRestaurant.Text = "harbour-kitchen";
-        form.TxtUsername.Text = "cashier";
-        form.TxtPassword.Text = "cashier-pass";
-        Click(form.BtnLogin);
-        await Until(() => AppShell.Current is MainWindow);
-        var main = (MainWindow)AppShell.Current!;
+        await StartStub();
+        var main = await SignIn(cashier: true);
 
         Assert.Equal("Cashier", main.TxtRole.Text);
         Assert.IsType<ManagerDesktop.Ava.Pages.OrdersPage>(main.ContentArea.Content);
@@ -132,8 +72,8 @@ public sealed class ManagerShellTests : IAsyncLifetime
         Click(main.GetVisualDescendants().OfType<ConfirmDialog>().Single().BtnYes);
 
         await Until(() => !main.IsVisible);
-        Assert.IsType<LoginWindow>(_opened.Last());
-        Assert.True(_opened.Last().IsVisible);
+        Assert.IsType<LoginWindow>(Opened.Last());
+        Assert.True(Opened.Last().IsVisible);
         Assert.Null(AuthService.CurrentUser);
         Assert.Null(ApiService.Token);
     }
@@ -153,29 +93,26 @@ public sealed class ManagerShellTests : IAsyncLifetime
             await Until(() => b.Classes.Contains("active"));
             Assert.IsNotType<NotPortedPage>(main.ContentArea.Content);
             // Time for the page's own loads to come back and be drawn.
-            var settle = DateTime.UtcNow.AddMilliseconds(400);
-            await Until(() => DateTime.UtcNow > settle);
+            await Settle();
         }
-        Assert.Empty(_escaped);
+        Assert.Empty(Escaped);
     }
 
     // The same account signing in on another device, as the stand-in sees a second device.
     async Task SignInElsewhere(bool force)
     {
-        using var http = new HttpClient();
-        var r = await http.PostAsJsonAsync(_stub!.BaseUrl + "/auth/login/desktop", new
+        await Post("/auth/login/desktop", new
         {
             email = "manager@example.com", password = "manager-pass",
             app_type = "windows", device_name = "FRONT-DESK-PC", device_id = "other-device", force,
         });
-        r.EnsureSuccessStatusCode();
     }
 
     async Task<LoginWindow> SignedOut(MainWindow main)
     {
         await Until(() => !main.IsVisible);
         Assert.Null(AuthService.CurrentUser);
-        return _opened.OfType<LoginWindow>().Last(w => w.IsVisible);
+        return Opened.OfType<LoginWindow>().Last(w => w.IsVisible);
     }
 
     [AvaloniaFact]
@@ -218,8 +155,7 @@ public sealed class ManagerShellTests : IAsyncLifetime
         {
             var main = await SignInAsManager();
             await Until(() => connected);
-            using var http = new HttpClient();
-            (await http.PostAsJsonAsync(_stub!.BaseUrl + "/_test/service-stopped", new { })).EnsureSuccessStatusCode();
+            await Post("/_test/service-stopped", new { });
 
             var login = await SignedOut(main);
             Assert.Equal("This restaurant's service has stopped.", login.Form.TxtError.Text);
@@ -269,17 +205,5 @@ public sealed class ManagerShellTests : IAsyncLifetime
         var text = File.ReadAllText(log);
         Assert.Contains("an exception escaped a UI callback; the app carried on", text);
         Assert.Contains("InvalidOperationException: crash guard check", text);
-    }
-
-    public async Task DisposeAsync()
-    {
-        Dispatcher.UIThread.UnhandledException -= OnEscaped;
-        _watch.Dispose();
-        foreach (var w in _opened.ToList()) w.Close();
-        if (AppShell.Current is Window main) main.Close();
-        AuthService.CurrentUser = null;
-        ApiService.Token = null;
-        App.StartPage = "";
-        if (_stub != null) await _stub.DisposeAsync();
     }
 }

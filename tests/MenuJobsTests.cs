@@ -5,9 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ManagerDesktop.Ava;
 using ManagerDesktop.Ava.Dialogs;
@@ -23,102 +21,35 @@ using Xunit;
 namespace ManagerDesktop.Tests;
 
 // The Menu page (M5, M6, M7) as MainWindow builds it, against the stand-in server.
-public sealed class MenuJobsTests : IAsyncLifetime
+public sealed class MenuJobsTests : JobsTestBase
 {
-    readonly List<Exception> _escaped = new();
-    StubHandle? _stub;
-    MainWindow _main = null!;
-
-    public MenuJobsTests()
-    {
-        Dispatcher.UIThread.UnhandledException += (_, e) => _escaped.Add(e.Exception);
-        AppShell.Current = null;
-        AuthService.CurrentUser = null;
-    }
-
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    public async Task DisposeAsync()
-    {
-        (AppShell.Current as Window)?.Close();
-        if (_stub == null) return;
-        await _stub.DisposeAsync();
-        Directory.Delete(_stub.PrintedDir, true);
-    }
-
-    MenuPage Page => (MenuPage)_main.ContentArea.Content!;
-    StubState Server => _stub!.State;
+    MenuPage Page => (MenuPage)Main.ContentArea.Content!;
+    StubState Server => Stub.State;
 
     // Signs in through the sign-in window and opens Menu from the sidebar.
     async Task<MenuPage> OpenMenu(bool cashier = false)
     {
-        _stub = await StubHost.StartAsync("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"),
-            Directory.CreateTempSubdirectory("menu-printed").FullName);
-        // The test's own call: the billing stand-in answers unpaid until told otherwise.
-        using (var http = new HttpClient())
-            (await http.PostAsJsonAsync(_stub.BaseUrl + "/_test/service", new { status = "active" })).EnsureSuccessStatusCode();
-        ApiService.BaseUrl = _stub.BaseUrl;
-        var login = new LoginWindow();
-        login.Show();
-        var form = login.Form;
-        if (cashier)
-        {
-            form.RadioCashier.IsChecked = true;
-            form.TxtRestaurant.Text = "harbour-kitchen";
-            form.TxtUsername.Text = "cashier";
-            form.TxtPassword.Text = "cashier-pass";
-        }
-        else
-        {
-            form.TxtEmail.Text = "manager@example.com";
-            form.TxtPassword.Text = "manager-pass";
-        }
-        Click(form.BtnLogin);
-        await Until(() => AppShell.Current is MainWindow);
-        _main = (MainWindow)AppShell.Current!;
-        await Visit(_main.BtnMenu);
+        await StartStub("active");
+        await SignIn(cashier);
+        await Visit(Main.BtnMenu);
         return Page;
     }
 
     async Task Visit(Button nav)
     {
         Click(nav);
-        if (nav == _main.BtnMenu)
-            await Until(() => _main.ContentArea.Content is MenuPage p && Rows(p).Any());
+        if (nav == Main.BtnMenu)
+            await Until(() => Main.ContentArea.Content is MenuPage p && Rows(p).Any());
     }
 
     static IEnumerable<MenuItemVM> Rows(MenuPage p) => (p.GridItems.ItemsSource as IEnumerable<MenuItemVM>) ?? [];
     MenuItemVM Row(string name) => Rows(Page).Single(r => r.name == name);
 
-    // Handlers are async void; under the UI thread's own context an exception escaping one
-    // reaches Dispatcher.UnhandledException, where the test sees it.
-    static void Click(Button b)
-    {
-        var runner = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
-        try { b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); }
-        finally { SynchronizationContext.SetSynchronizationContext(runner); }
-    }
-
-    async Task Until(Func<bool> done, int seconds = 10)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Assert.Empty(_escaped);
-            if (done()) return;
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            await Task.Delay(20);
-        }
-    }
-
     // The dialog on top of the window's overlay, once it is there.
     async Task<T> Dialog<T>() where T : DialogBase
     {
         T? found = null;
-        await Until(() => (found = OverlayLayer.GetOverlayLayer(_main)!.GetLogicalDescendants().OfType<T>().LastOrDefault()) != null);
+        await Until(() => (found = OverlayLayer.GetOverlayLayer(Main)!.GetLogicalDescendants().OfType<T>().LastOrDefault()) != null);
         return found!;
     }
 
@@ -232,16 +163,16 @@ public sealed class MenuJobsTests : IAsyncLifetime
         var stage = crop.GetLogicalDescendants().OfType<Canvas>().First();
         var zoom = crop.GetLogicalDescendants().OfType<Slider>().First();
         await Until(() => stage.IsArrangeValid && stage.Bounds.Width > 0);
-        Point At(double x, double y) => stage.TranslatePoint(new Point(x, y), _main)!.Value;
+        Point At(double x, double y) => stage.TranslatePoint(new Point(x, y), Main)!.Value;
 
         // Starts on the widest 4:3 part, (200, 0, 1200, 900). A drag 50 stage pixels left moves
         // the picture with it: 150 picture pixels at this zoom.
-        _main.MouseDown(At(240, 180), MouseButton.Left);
-        _main.MouseMove(At(190, 180));
-        _main.MouseUp(At(190, 180), MouseButton.Left);
+        Main.MouseDown(At(240, 180), MouseButton.Left);
+        Main.MouseMove(At(190, 180));
+        Main.MouseUp(At(190, 180), MouseButton.Left);
         // One wheel notch zooms by 1.2 about the pointer (a quarter into the frame), and the
         // slider follows; the slider zooms about the middle.
-        _main.MouseWheel(At(140, 105), new Vector(0, 1));
+        Main.MouseWheel(At(140, 105), new Vector(0, 1));
         Assert.Equal(1.2, zoom.Value, 3);
         zoom.Value = 2;
         Click(ButtonIn(crop, "OK"));
@@ -269,13 +200,13 @@ public sealed class MenuJobsTests : IAsyncLifetime
         // Once the page has its full width: a narrower grid squeezes the columns.
         await Until(() => category.Bounds.Width == 120);
         // The divider between Category (120) and Price (80), dragged 40 to the left.
-        var at = category.TranslatePoint(new Point(category.Bounds.Width - 2, category.Bounds.Height / 2), _main)!.Value;
-        _main.MouseDown(at, MouseButton.Left);
-        _main.MouseMove(at - new Point(40, 0));
-        _main.MouseUp(at - new Point(40, 0), MouseButton.Left);
+        var at = category.TranslatePoint(new Point(category.Bounds.Width - 2, category.Bounds.Height / 2), Main)!.Value;
+        Main.MouseDown(at, MouseButton.Left);
+        Main.MouseMove(at - new Point(40, 0));
+        Main.MouseUp(at - new Point(40, 0), MouseButton.Left);
 
-        await Visit(_main.BtnOrders);
-        await Visit(_main.BtnMenu);
+        await Visit(Main.BtnOrders);
+        await Visit(Main.BtnMenu);
         var columns = Page.GridItems.Columns.ToDictionary(c => c.Header as string ?? "", c => c.Width.Value);
         Assert.Equal(80, columns["Category"]);
         Assert.Equal(120, columns["Price"]);
@@ -298,14 +229,14 @@ public sealed class MenuJobsTests : IAsyncLifetime
         Click(ButtonIn(await Dialog<MessageDialogView>(), "Yes"));
         await Until(() => page.HasUnsavedChanges);
 
-        Click(_main.BtnOrders);
+        Click(Main.BtnOrders);
         Click((await Dialog<ConfirmDialog>()).BtnNo);   // Stay
-        await Until(() => OverlayLayer.GetOverlayLayer(_main)!.Children.Count == 0);
-        Assert.Same(page, _main.ContentArea.Content);
+        await Until(() => OverlayLayer.GetOverlayLayer(Main)!.Children.Count == 0);
+        Assert.Same(page, Main.ContentArea.Content);
 
-        Click(_main.BtnOrders);
+        Click(Main.BtnOrders);
         Click((await Dialog<ConfirmDialog>()).BtnYes);  // Leave Without Saving
-        await Until(() => _main.ContentArea.Content is OrdersPage);
+        await Until(() => Main.ContentArea.Content is OrdersPage);
         Assert.Contains(Server.Items, i => i.name == "Burger");
     }
 
@@ -336,7 +267,7 @@ public sealed class MenuJobsTests : IAsyncLifetime
         Assert.False(burger.sold_out);
 
         // Another device marks a dish sold out: the live connection shows it here at once.
-        using var other = new HttpClient { BaseAddress = new Uri(_stub!.BaseUrl) };
+        using var other = new HttpClient { BaseAddress = new Uri(Stub.BaseUrl) };
         var signIn = await other.PostAsJsonAsync("/auth/login/desktop", new
         {
             email = "manager@example.com", password = "manager-pass", app_type = "windows",

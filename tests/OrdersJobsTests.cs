@@ -4,15 +4,12 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ManagerDesktop.Ava;
 using ManagerDesktop.Ava.Dialogs;
 using ManagerDesktop.Ava.Pages;
 using ManagerDesktop.Models;
 using ManagerDesktop.Services;
-using StubServer;
 using Order = ManagerDesktop.Models.Order;
 using Xunit;
 
@@ -20,76 +17,15 @@ namespace ManagerDesktop.Tests;
 
 // Dashboard, orders list, kitchen print actions, complete all and order details, signed in as the
 // manager through the real sign-in window, against the stand-in server and its printer.
-public sealed class OrdersJobsTests : IAsyncLifetime
+public sealed class OrdersJobsTests : JobsTestBase
 {
-    readonly List<Exception> _escaped = new();
-    readonly HttpClient _http = new();
-    StubHandle _stub = null!;
-
-    public OrdersJobsTests()
-    {
-        Dispatcher.UIThread.UnhandledException += OnEscaped;
-        AppShell.Current = null;
-        AuthService.CurrentUser = null;
-        // Another test may have left this process printing as a print agent, which would print
-        // the tickets the orders here expect to be waiting.
-        WsService.PrintAgentEnabled = false;
-        WsService.OnPrintJob = null;
-    }
-
-    void OnEscaped(object? s, DispatcherUnhandledExceptionEventArgs e) => _escaped.Add(e.Exception);
-
-    public Task InitializeAsync() => Task.CompletedTask;
-
     // ---- harness -------------------------------------------------------------------------------
 
-    async Task<MainWindow> SignIn()
-    {
-        await StartStub();
-        return await SignInAsManager();
-    }
-
-    async Task StartStub()
-    {
-        var printed = Directory.CreateTempSubdirectory("stub-printed").FullName;
-        _stub = await StubHost.StartAsync("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"), printed);
-        ApiService.BaseUrl = _stub.BaseUrl;
-        // The test's own call: billing answers "none" otherwise, and the sidebar keeps Orders shut.
-        (await _http.PostAsJsonAsync(_stub.BaseUrl + "/_test/service", new { status = "active" })).EnsureSuccessStatusCode();
-    }
-
+    // Billing answers "none" otherwise, and the sidebar keeps Orders shut.
     async Task<MainWindow> SignInAsManager()
     {
-        var login = new LoginWindow();
-        login.Show();
-        login.Form.TxtEmail.Text = "manager@example.com";
-        login.Form.TxtPassword.Text = "manager-pass";
-        Click(login.Form.BtnLogin);
-        await Until(() => AppShell.Current is MainWindow);
-        return (MainWindow)AppShell.Current!;
-    }
-
-    // Async void handlers run under the UI thread's own context, so an escaped exception reaches
-    // Dispatcher.UnhandledException where Until sees it.
-    static void Click(Button b)
-    {
-        var runner = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
-        try { b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); }
-        finally { SynchronizationContext.SetSynchronizationContext(runner); }
-    }
-
-    async Task Until(Func<bool> done, int seconds = 10)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            Assert.Empty(_escaped);
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
+        await StartStub("active");
+        return await SignIn();
     }
 
     static object Line(string item, int qty) => new { menu_item_id = item, quantity = qty };
@@ -97,7 +33,7 @@ public sealed class OrdersJobsTests : IAsyncLifetime
 
     async Task<Order> Place(object body)
     {
-        var r = await _http.PostAsJsonAsync(_stub.BaseUrl + "/customer/orders", body);
+        var r = await Http.PostAsJsonAsync(Stub.BaseUrl + "/customer/orders", body);
         r.EnsureSuccessStatusCode();
         return (await r.Content.ReadFromJsonAsync<Order>())!;
     }
@@ -155,7 +91,7 @@ public sealed class OrdersJobsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task DashboardCountsTodaysOrdersFiltersAndOpensARow()
     {
-        var main = await SignIn();
+        var main = await SignInAsManager();
         var table = await Place(new { table_id = "table-1", items = new[] { Line("item-soup", 2), Line("item-burger", 1) } });
         var paid = await Place(new { table_id = "counter-1", paid = true, tip = 100, items = new[] { Line("item-curry", 1) } });
         var old = await Place(new { table_id = "table-1", created_at = At(DateTime.UtcNow.AddDays(-3)), items = new[] { Line("item-soup", 1) } });
@@ -168,8 +104,8 @@ public sealed class OrdersJobsTests : IAsyncLifetime
         Assert.Equal(("5", CurrencyUtil.FormatCents(table.total + paid.total + old.total)), (dash.HistDishes.Text, dash.HistRevenue.Text));
 
         // The menu link is the stand-in's own store page, and Copy puts it on the clipboard.
-        Assert.Equal($"{_stub.BaseUrl}/store/harbour-kitchen", dash.TxtMenuUrl.Text);
-        Assert.True((await _http.GetAsync(dash.TxtMenuUrl.Text)).IsSuccessStatusCode);
+        Assert.Equal($"{Stub.BaseUrl}/store/harbour-kitchen", dash.TxtMenuUrl.Text);
+        Assert.True((await Http.GetAsync(dash.TxtMenuUrl.Text)).IsSuccessStatusCode);
         Click(dash.BtnCopy);
         await Until(() => (string?)dash.BtnCopy.Content == "✓ Copied");
         Assert.Equal(dash.TxtMenuUrl.Text, await main.Clipboard!.GetTextAsync());
@@ -208,7 +144,7 @@ public sealed class OrdersJobsTests : IAsyncLifetime
         WsService.OnConnected += onConnected;
         try
         {
-            var main = await SignIn();
+            var main = await SignInAsManager();
             // 110 orders, eight hours apart, the newest a day ago.
             var placed = new List<Order>();
             for (int i = 0; i < 110; i++)
@@ -248,23 +184,23 @@ public sealed class OrdersJobsTests : IAsyncLifetime
     {
         // Placed while no print agent is connected, so its ticket waits. The kitchen printer
         // listens on an address of this test's own, which no other stand-in run holds.
-        await StartStub();
-        Assert.True(_stub.StartPrinter("127.0.0.21:9101"));
-        lock (_stub.State.Gate) _stub.State.Printers.Single().address = "127.0.0.21:9101";
+        await StartStub("active");
+        Assert.True(Stub.StartPrinter("127.0.0.21:9101"));
+        lock (Stub.State.Gate) Stub.State.Printers.Single().address = "127.0.0.21:9101";
         var order = await Place(new { table_id = "table-1", items = new[] { Line("item-soup", 1) } });
         Assert.Equal("pending", order.print_status);
         // This computer prints the tickets, as the printing app does, to the stand-in printer.
         PrintAgent.Install();
-        var main = await SignInAsManager();
-        await Until(() => _stub.State.Hub.AnyAgent);
+        var main = await SignIn();
+        await Until(() => Stub.State.Hub.AnyAgent);
         var page = await PageOf<OrdersPage>(main, main.BtnOrders);
         string Label() => Rows(page).SingleOrDefault()?.PrintLabel ?? "";
-        int Acks() { lock (_stub.State.Gate) return _stub.State.Acks.Count; }
+        int Acks() { lock (Stub.State.Gate) return Stub.State.Acks.Count; }
 
         await Until(() => Label() == "Kitchen Print Pending");
         await ClickRow(page, order.order_id, "Cancel Kitchen Print");
         await Until(() => Label() == "Kitchen Print Cancelled");
-        lock (_stub.State.Gate) Assert.Equal("skipped", _stub.State.Orders.Single().print_status);
+        lock (Stub.State.Gate) Assert.Equal("skipped", Stub.State.Orders.Single().print_status);
 
         await ClickRow(page, order.order_id, "Force Kitchen Print");
         await Confirm(main);
@@ -280,7 +216,7 @@ public sealed class OrdersJobsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task CompleteAllCountsAsksAndCompletes()
     {
-        var main = await SignIn();
+        var main = await SignInAsManager();
         for (int i = 0; i < 3; i++)
             await Place(new { table_id = "table-1", items = new[] { Line("item-burger", 1) } });
         var page = await PageOf<OrdersPage>(main, main.BtnOrders);
@@ -298,7 +234,7 @@ public sealed class OrdersJobsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task OrderDetailsMarkPaidRefundCancelAndCompleteDishesAndTheOrder()
     {
-        var main = await SignIn();
+        var main = await SignInAsManager();
         var unpaid = await Place(new { table_id = "table-1", items = new[] { Line("item-soup", 1) } });
         var card = await Place(new { table_id = "table-1", paid = true, items = new[] { Line("item-soup", 2), Line("item-burger", 1), Line("item-curry", 1) } });
 
@@ -350,7 +286,7 @@ public sealed class OrdersJobsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task EachSortPutsItsGroupFirst()
     {
-        var main = await SignIn();
+        var main = await SignInAsManager();
         var now = DateTime.UtcNow;
         var o = await Place(new { table_id = "table-1", created_at = At(now.AddDays(-3)), items = new[] { Line("item-soup", 1) } });
         var p = await Place(new { table_id = "table-1", paid = true, created_at = At(now.AddHours(-3)), items = new[] { Line("item-soup", 1) } });
@@ -384,7 +320,7 @@ public sealed class OrdersJobsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task GoToADayWithoutOrdersLandsOnTheNearestAndSaysSo()
     {
-        var main = await SignIn();
+        var main = await SignInAsManager();
         var today = DateTime.UtcNow.Date;
         // Nothing on today-4 and today-3. Seen from today-3, 01:00 on today-2 is one hour after
         // it and 23:00 on today-5 twenty-five hours before.
@@ -403,7 +339,7 @@ public sealed class OrdersJobsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task RefundIsBoundedByWhatIsLeftToRefund()
     {
-        var main = await SignIn();
+        var main = await SignInAsManager();
         var card = await Place(new { table_id = "table-1", paid = true, items = new[] { Line("item-burger", 2) } });
         await ApiService.RefundOrder(card.order_id, card.total - 300);
         main.Navigate("OrderDetails", card.order_id, "Orders");
@@ -419,17 +355,5 @@ public sealed class OrdersJobsTests : IAsyncLifetime
         await Until(() => page.TxtNetPaid.Text == "$0.00");
         Assert.False(page.BtnRefund.IsVisible);
         Assert.True(page.RefundBar.IsVisible);
-    }
-
-    public async Task DisposeAsync()
-    {
-        Dispatcher.UIThread.UnhandledException -= OnEscaped;
-        WsService.PrintAgentEnabled = false;
-        WsService.OnPrintJob = null;
-        if (AppShell.Current is Window main) main.Close();
-        AuthService.CurrentUser = null;
-        ApiService.Token = null;
-        _http.Dispose();
-        if (_stub != null) await _stub.DisposeAsync();
     }
 }

@@ -1,20 +1,16 @@
-using System.Net.Http.Json;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Platform;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ManagerDesktop.Ava;
 using ManagerDesktop.Ava.Dialogs;
 using ManagerDesktop.Ava.Pages;
 using ManagerDesktop.Models;
-using ManagerDesktop.Services;
 using StubServer;
 using Xunit;
 using AppTable = ManagerDesktop.Models.Table;
@@ -23,47 +19,30 @@ namespace ManagerDesktop.Tests;
 
 // Tables, take-away, staff accounts and billing, through the pages as MainWindow builds them,
 // against the stand-in server, signed in through the real sign-in window.
-public sealed class PagesJobsTests : IAsyncLifetime
+public sealed class PagesJobsTests : JobsTestBase
 {
-    readonly List<Window> _opened = new();
-    readonly List<Exception> _escaped = new();
-    readonly IDisposable _watch;
     Seams _seams = null!;
-    StubHandle _stub = null!;
-    MainWindow _main = null!;
-
-    public PagesJobsTests()
-    {
-        _watch = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => _opened.Add(w));
-        Dispatcher.UIThread.UnhandledException += OnEscaped;
-        AppShell.Current = null;
-        AuthService.CurrentUser = null;
-    }
-
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    void OnEscaped(object? s, DispatcherUnhandledExceptionEventArgs e) => _escaped.Add(e.Exception);
 
     [AvaloniaFact]
     public async Task TablesAddEditDeleteQrCodeAndOpenLink()
     {
-        await SignIn("active");
-        var page = await Open<TablesPage>(_main.BtnTables);
+        await SignInAsManager("active");
+        var page = await Open<TablesPage>(Main.BtnTables);
         await Until(() => Tagged<AppTable>(page, "Edit").Count() == 2);
 
-        await SaveTable(Button(page, "+ Add Table"), "Patio", "6");
-        await SaveTable(Button(page, "+ Add Counter"), "Bar");
+        await SaveTable(ButtonIn(page, "+ Add Table"), "Patio", "6");
+        await SaveTable(ButtonIn(page, "+ Add Counter"), "Bar");
         await Until(() => Tagged<AppTable>(page, "Edit").Count() == 4);
         await SaveTable(await One(() => Tagged<AppTable>(page, "Edit").Where(b => ((AppTable)b.Tag!).name == "Patio")), "Patio Big");
         await Until(() => StandIn(s => s.Tables.Any(t => t is { name: "Patio Big", capacity: 6, kind: "table" })));
         Assert.True(StandIn(s => s.Tables.Any(t => t is { name: "Bar", kind: "counter" })));
 
         Click(await One(() => Tagged<AppTable>(page, "Delete").Where(b => ((AppTable)b.Tag!).name == "Bar")));
-        Click(Button(await Dialog<DialogBase>(), "Yes"));
+        Click(ButtonIn(await Dialog<DialogBase>(), "Yes"));
         await Until(() => Tagged<AppTable>(page, "Edit").Count() == 3);
         Assert.False(StandIn(s => s.Tables.Any(t => t.name == "Bar")));
 
-        var link = $"{_stub.BaseUrl}/store/harbour-kitchen/menu/table-1";
+        var link = $"{Stub.BaseUrl}/store/harbour-kitchen/menu/table-1";
         Click(await One(() => Tagged<AppTable>(page, "↓ QR Code").Where(b => ((AppTable)b.Tag!).id == "table-1")));
         await Until(() => _seams.Saved()?.SequenceEqual(Documents.Qr(link)) == true);
         Click(await One(() => Tagged<AppTable>(page, "Open Link").Where(b => ((AppTable)b.Tag!).id == "table-1")));
@@ -74,12 +53,12 @@ public sealed class PagesJobsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task TakeAwayQrBusyPauseAndBackToNormal()
     {
-        await SignIn("active");
-        var page = await Open<TakeAwayPage>(_main.BtnTakeAway);
-        var store = $"{_stub.BaseUrl}/store/harbour-kitchen";
+        await SignInAsManager("active");
+        var page = await Open<TakeAwayPage>(Main.BtnTakeAway);
+        var store = $"{Stub.BaseUrl}/store/harbour-kitchen";
         await Until(() => page.ImgQR.Source != null);
         Assert.Equal(store, page.TxtLink.Text);
-        Click(Button(page, "↓ Download QR"));
+        Click(ButtonIn(page, "↓ Download QR"));
         await Until(() => _seams.Saved()?.SequenceEqual(Documents.Qr(store)) == true);
 
         await Rush(page.BtnBusy, "BtnRushYes", "RbMinutes30", "RbLength1h");
@@ -105,8 +84,8 @@ public sealed class PagesJobsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task StaffAddChefStaffCashierChangeAndShowPasswordRemove()
     {
-        await SignIn("active");
-        var page = await Open<StaffPage>(_main.BtnStaff);
+        await SignInAsManager("active");
+        var page = await Open<StaffPage>(Main.BtnStaff);
         await AddStaff(page, "+ Add Chef", "Dana Chef", "dana");
         await AddStaff(page, "+ Add Staff", "Eli Staff", "eli");
         await AddStaff(page, "+ Add Cashier", "Fay Cashier", "fay");
@@ -117,7 +96,7 @@ public sealed class PagesJobsTests : IAsyncLifetime
         var dlg = await Dialog<PasswordDialog>();
         Boxes(dlg).Single().Text = "eli-new-pass";
         var shown = page.GridStaff.ItemsSource;
-        Click(Button(dlg, "Update"));
+        Click(ButtonIn(dlg, "Update"));
         await Until(() => Account("eli")?.password == "eli-new-pass" && page.GridStaff.ItemsSource != shown);
         Click(await One(() => Row(page, "eli").Where(b => b.Content is Panel)));
         await Until(() => ((StaffMember)Row(page, "eli").First().Tag!).PasswordDisplay == "eli-new-pass");
@@ -126,7 +105,7 @@ public sealed class PagesJobsTests : IAsyncLifetime
         await Until(() => Removable(page).Count() == 5);
         Assert.DoesNotContain(Removable(page), m => m.role is "manager" or "printing");
         Click(await One(() => Row(page, "fay").Where(b => b.Content as string == "Remove")));
-        Click(Button(await Dialog<DialogBase>(), "Yes"));
+        Click(ButtonIn(await Dialog<DialogBase>(), "Yes"));
         await Until(() => page.TxtSub.Text == "6 accounts");
         Assert.Null(Account("fay"));
     }
@@ -134,22 +113,22 @@ public sealed class PagesJobsTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task ServicesCreditsInvoicesShowTheBillingStandInAndPayInvoiceOpensCheckout()
     {
-        await SignIn("active");
-        var services = await Open<ServicesPage>(_main.BtnServices);
+        await SignInAsManager("active");
+        var services = await Open<ServicesPage>(Main.BtnServices);
         await Until(() => services.PlanList.ItemCount == 2);
         Assert.Equal("Please choose any plan in the web manager to start the service.", services.TxtHeader.Text);
 
-        var credits = await Open<CreditsPage>(_main.BtnCredits);
+        var credits = await Open<CreditsPage>(Main.BtnCredits);
         await Until(() => credits.TxtBalance.Text == "$15.00");
         Assert.Equal(["+$20.00", "-$5.00"], ((IEnumerable<CreditEntry>)credits.HistoryGrid.ItemsSource!).Select(c => c.AmountDisplay));
 
-        var invoices = await Open<InvoicePage>(_main.BtnInvoices);
+        var invoices = await Open<InvoicePage>(Main.BtnInvoices);
         await Until(() => invoices.BtnPayInvoice.IsVisible);
         Assert.Equal("Pay Invoice ($29.00)", invoices.BtnPayInvoice.Content);
         Assert.Equal([9001L, 9002L], ((IEnumerable<InvoiceEntry>)invoices.InvoiceGrid.ItemsSource!).Select(i => i.id));
         Click(invoices.BtnPayInvoice);
         await Until(() => _seams.Opened.Count == 1);
-        Assert.Equal($"{_stub.BaseUrl}/checkout/pay-invoices", _seams.Opened[0].ToString());
+        Assert.Equal($"{Stub.BaseUrl}/checkout/pay-invoices", _seams.Opened[0].ToString());
     }
 
     // The sidebar's service check: "none" and "inactive" stop a page with their own text and lead to
@@ -160,19 +139,19 @@ public sealed class PagesJobsTests : IAsyncLifetime
     [InlineData("active", null)]
     public async Task SidebarServiceCheck(string status, string? says)
     {
-        await SignIn(status);
-        await Until(() => _main.TxtRestaurantName.Text == "Harbour Kitchen");
+        await SignInAsManager(status);
+        await Until(() => Main.TxtRestaurantName.Text == "Harbour Kitchen");
         await Settle();
-        Click(_main.BtnTables);
+        Click(Main.BtnTables);
         if (says == null)
         {
-            await Until(() => _main.ContentArea.Content is TablesPage);
+            await Until(() => Main.ContentArea.Content is TablesPage);
             return;
         }
 
         var dlg = await Dialog<ConfirmDialog>();
         Assert.Contains(says, dlg.TxtMessage.Text);
-        Assert.IsType<DashboardPage>(_main.ContentArea.Content);
+        Assert.IsType<DashboardPage>(Main.ContentArea.Content);
         Click(dlg.BtnYes);
         var services = await Open<ServicesPage>(null);
         await Until(() => !services.TxtLoading.IsVisible);
@@ -180,53 +159,37 @@ public sealed class PagesJobsTests : IAsyncLifetime
 
         // Once the service runs, Services reads the status again and the page opens.
         await SetService("active");
-        var again = await Open<ServicesPage>(_main.BtnServices);
+        var again = await Open<ServicesPage>(Main.BtnServices);
         await Until(() => !again.TxtLoading.IsVisible);
         await Settle();
-        Click(_main.BtnTables);
-        await Until(() => _main.ContentArea.Content is TablesPage);
+        Click(Main.BtnTables);
+        await Until(() => Main.ContentArea.Content is TablesPage);
     }
 
     // ── helpers ──
 
-    async Task SignIn(string service)
+    async Task SignInAsManager(string service)
     {
         _seams = new Seams();
-        var printed = Directory.CreateTempSubdirectory("stub-printed").FullName;
-        _stub = await StubHost.StartAsync("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"), printed);
-        await SetService(service);
-        ApiService.BaseUrl = _stub.BaseUrl;
-        var login = new LoginWindow();
-        login.Show();
-        login.Form.TxtEmail.Text = "manager@example.com";
-        login.Form.TxtPassword.Text = "manager-pass";
-        Click(login.Form.BtnLogin);
-        await Until(() => AppShell.Current is MainWindow);
-        _main = (MainWindow)AppShell.Current!;
+        await StartStub(service);
+        await SignIn();
     }
 
-    // The test's own call: the billing stand-in answers "none" until told otherwise.
-    async Task SetService(string status)
-    {
-        using var http = new HttpClient();
-        (await http.PostAsJsonAsync($"{_stub.BaseUrl}/_test/service", new { status })).EnsureSuccessStatusCode();
-    }
-
-    bool StandIn(Func<StubState, bool> check) { lock (_stub.State.Gate) return check(_stub.State); }
-    Account? Account(string username) { lock (_stub.State.Gate) return _stub.State.Accounts.FirstOrDefault(a => a.username == username); }
+    bool StandIn(Func<StubState, bool> check) { lock (Stub.State.Gate) return check(Stub.State); }
+    Account? Account(string username) { lock (Stub.State.Gate) return Stub.State.Accounts.FirstOrDefault(a => a.username == username); }
     static bool Near(DateTime? at, int minutes) => at is { } t && Math.Abs((t - DateTime.UtcNow.AddMinutes(minutes)).TotalMinutes) < 2;
 
     async Task<T> Open<T>(Button? nav) where T : Control
     {
         if (nav != null) Click(nav);
-        await Until(() => _main.ContentArea.Content is T page && page.GetVisualDescendants().Any());
-        return (T)_main.ContentArea.Content!;
+        await Until(() => Main.ContentArea.Content is T page && page.GetVisualDescendants().Any());
+        return (T)Main.ContentArea.Content!;
     }
 
     async Task<T> Dialog<T>() where T : Control
     {
-        await Until(() => All<T>(_main).Any(d => All<Button>(d).Any()));
-        return All<T>(_main).Single();
+        await Until(() => All<T>(Main).Any(d => All<Button>(d).Any()));
+        return All<T>(Main).Single();
     }
 
     async Task<Button> One(Func<IEnumerable<Button>> find)
@@ -235,7 +198,7 @@ public sealed class PagesJobsTests : IAsyncLifetime
         return find().Single();
     }
 
-    async Task Closed<T>() where T : Control => await Until(() => !All<T>(_main).Any());
+    async Task Closed<T>() where T : Control => await Until(() => !All<T>(Main).Any());
 
     async Task SaveTable(Button open, string name, string? capacity = null)
     {
@@ -244,7 +207,7 @@ public sealed class PagesJobsTests : IAsyncLifetime
         var boxes = Boxes(dlg);
         boxes[0].Text = name;
         if (capacity != null) boxes[1].Text = capacity;
-        Click(Button(dlg, "Save"));
+        Click(ButtonIn(dlg, "Save"));
         await Closed<TableDialog>();
     }
 
@@ -259,11 +222,11 @@ public sealed class PagesJobsTests : IAsyncLifetime
 
     async Task AddStaff(StaffPage page, string add, string name, string username)
     {
-        Click(Button(page, add));
+        Click(ButtonIn(page, add));
         var dlg = await Dialog<StaffFormDialog>();
         var boxes = Boxes(dlg);
         (boxes[0].Text, boxes[1].Text, boxes[2].Text) = (name, username, username + "-pass");
-        Click(Button(dlg, "Create"));
+        Click(ButtonIn(dlg, "Create"));
         await Closed<StaffFormDialog>();
     }
 
@@ -276,48 +239,13 @@ public sealed class PagesJobsTests : IAsyncLifetime
     static IEnumerable<T> All<T>(Visual v) => v.GetVisualDescendants().OfType<T>();
     // A dialog's own text boxes, not the one inside the ComboBox's template.
     static List<TextBox> Boxes(Visual v) => All<TextBox>(v).Where(t => t.TemplatedParent == null).ToList();
-    static Button Button(Visual v, string content) => All<Button>(v).First(b => b.Content as string == content);
     static IEnumerable<Button> Tagged<T>(Visual v, string content) =>
         All<Button>(v).Where(b => b.Content as string == content && b.Tag is T && b.IsEffectivelyVisible);
 
-    // The handlers are async void; under the UI thread's own context an exception escaping one
-    // reaches Dispatcher.UnhandledException, where the test sees it.
-    static void Click(Button b)
+    public override async Task DisposeAsync()
     {
-        var runner = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
-        try { b.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)); }
-        finally { SynchronizationContext.SetSynchronizationContext(runner); }
-    }
-
-    async Task Until(Func<bool> done, int seconds = 10)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            Assert.Empty(_escaped);
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
-
-    // Time for replies already on their way to come back and be shown.
-    Task Settle()
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(400);
-        return Until(() => DateTime.UtcNow > end);
-    }
-
-    public async Task DisposeAsync()
-    {
-        Dispatcher.UIThread.UnhandledException -= OnEscaped;
-        _watch.Dispose();
-        foreach (var w in _opened.ToList()) w.Close();
-        AuthService.CurrentUser = null;
-        ApiService.Token = null;
+        await base.DisposeAsync();
         _seams?.Dispose();
-        if (_stub != null) await _stub.DisposeAsync();
     }
 
     // What a headless window can't do, through Avalonia's own service locator: a save picker that
@@ -330,19 +258,19 @@ public sealed class PagesJobsTests : IAsyncLifetime
 
         public Seams()
         {
-            var launcher = Answer<ILauncher>((m, a) => m.Name == nameof(ILauncher.LaunchUriAsync)
+            var launcher = Fake.Of<ILauncher>((m, a) => m.Name == nameof(ILauncher.LaunchUriAsync)
                 ? Task.FromResult(Record((Uri)a![0]!)) : Task.FromResult(false));
-            var file = Answer<IStorageFile>((m, _) => m.Name == nameof(IStorageFile.OpenWriteAsync)
+            var file = Fake.Of<IStorageFile>((m, _) => m.Name == nameof(IStorageFile.OpenWriteAsync)
                 ? Task.FromResult<Stream>(File.Create(_saved)) : null);
-            var picker = Answer<IStorageProvider>((m, _) => m.Name == nameof(IStorageProvider.SaveFilePickerAsync)
+            var picker = Fake.Of<IStorageProvider>((m, _) => m.Name == nameof(IStorageProvider.SaveFilePickerAsync)
                 ? Task.FromResult<IStorageFile?>(file) : null);
-            Bind<IStorageProviderFactory>(Answer<IStorageProviderFactory>((_, _) => picker));
-            Bind<IWindowingPlatform>(Answer<IWindowingPlatform>((m, a) =>
+            Bind<IStorageProviderFactory>(Fake.Of<IStorageProviderFactory>((_, _) => picker));
+            Bind<IWindowingPlatform>(Fake.Of<IWindowingPlatform>((m, a) =>
             {
                 var made = Forward(_windowing, m, a);
                 // Each window answers the launcher feature itself and passes everything else on.
                 return made is IWindowImpl window
-                    ? Answer<IWindowImpl>((wm, wa) => wm.Name == nameof(IOptionalFeatureProvider.TryGetFeature)
+                    ? Fake.Of<IWindowImpl>((wm, wa) => wm.Name == nameof(IOptionalFeatureProvider.TryGetFeature)
                         && (Type)wa![0]! == typeof(ILauncher) ? launcher : Forward(window, wm, wa))
                     : made;
             }));
@@ -383,18 +311,5 @@ public sealed class PagesJobsTests : IAsyncLifetime
             var helper = Locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(T)).Invoke(Locator, null)!;
             helper.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(T)).Invoke(helper, [value]);
         }
-
-        static T Answer<T>(Func<MethodInfo, object?[]?, object?> on)
-        {
-            var proxy = DispatchProxy.Create<T, Answering>();
-            ((Answering)(object)proxy!).On = on;
-            return proxy;
-        }
-    }
-
-    public class Answering : DispatchProxy
-    {
-        internal Func<MethodInfo, object?[]?, object?> On = null!;
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => On(method!, args);
     }
 }

@@ -1,65 +1,26 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ManagerDesktop.Ava;
 using ManagerDesktop.Ava.Dialogs;
 using ManagerDesktop.Services;
-using StubServer;
 using Xunit;
 
 namespace ManagerDesktop.Tests;
 
 // This computer's receipt printers, through the Receipt Printers page, its setup dialog and the
 // receipt view, with a TCP listener on 127.0.0.1 standing in for the printer.
-public sealed class ReceiptPrinterJobsTests : IAsyncLifetime
+public sealed class ReceiptPrinterJobsTests : JobsTestBase
 {
-    readonly string _folder = Directory.CreateTempSubdirectory("receipt-printers").FullName;
-    StubHandle? _stub;
-    MainWindow? _main;
+    public ReceiptPrinterJobsTests() : base(patience: 15) { }
 
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    async Task<MainWindow> SignIn()
+    async Task<MainWindow> SignInAsManager()
     {
-        // The list starts empty, as on a computer that never saved one.
-        ReceiptPrinters.Load(_folder);
-        AppShell.Current = null;
-        _stub = await StubHost.StartAsync("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"),
-            Directory.CreateTempSubdirectory("stub-printed").FullName);
-        lock (_stub.State.Gate) _stub.State.ServiceStatus = "active";
-        ApiService.BaseUrl = _stub.BaseUrl;
-        var login = new LoginWindow();
-        login.Show();
-        login.Form.TxtEmail.Text = "manager@example.com";
-        login.Form.TxtPassword.Text = "manager-pass";
-        Click(login.Form.BtnLogin);
-        await Until(() => AppShell.Current is MainWindow);
-        return _main = (MainWindow)AppShell.Current!;
-    }
-
-    static void Click(Button b)
-    {
-        var runner = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
-        try { b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); }
-        finally { SynchronizationContext.SetSynchronizationContext(runner); }
-    }
-
-    static async Task Until(Func<bool> done, int seconds = 15)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
+        await StartStub("active");
+        return await SignIn();
     }
 
     static T Named<T>(Control root, string name) where T : Control =>
@@ -114,7 +75,7 @@ public sealed class ReceiptPrinterJobsTests : IAsyncLifetime
     public async Task AddedPrinterFoundByTheScanIsSavedAndListedAfterARestart()
     {
         using var printer = Listen(9100);
-        var main = await SignIn();
+        var main = await SignInAsManager();
         var dlg = await OpenAdd(main);
         Click(Named<Button>(dlg, "BtnScan"));
         var found = Named<ListBox>(dlg, "LstFound");
@@ -126,9 +87,9 @@ public sealed class ReceiptPrinterJobsTests : IAsyncLifetime
         Click(Named<Button>(dlg, "BtnSave"));
         await Until(() => !main.GetVisualDescendants().OfType<ReceiptPrinterSetupDialog>().Any());
 
-        Assert.Contains("\"target\":\"127.0.0.1\"", File.ReadAllText(Path.Combine(_folder, "receipt_printers.json")));
+        Assert.Contains("\"target\":\"127.0.0.1\"", File.ReadAllText(Path.Combine(Temp, "receipt-printers", "receipt_printers.json")));
         // What the next start does: read the file, then the page lists what it read.
-        ReceiptPrinters.Load(_folder);
+        ReceiptPrinters.Load(Path.Combine(Temp, "receipt-printers"));
         main.Navigate("Printers");
         await Until(() => Shows(main, t => t == "Front till"));
         Assert.True(Shows(main, t => t == "80mm paper · plain text"));
@@ -138,7 +99,7 @@ public sealed class ReceiptPrinterJobsTests : IAsyncLifetime
     public async Task TestPrintReachesThePrinter()
     {
         using var printer = Listen();
-        var dlg = await OpenAdd(await SignIn());
+        var dlg = await OpenAdd(await SignInAsManager());
         Named<TextBox>(dlg, "TxtAddress").Text = Address(printer);
         var job = NextJob(printer);
         Click(Named<Button>(dlg, "BtnTest"));
@@ -152,7 +113,7 @@ public sealed class ReceiptPrinterJobsTests : IAsyncLifetime
     {
         var printer = Listen();
         var address = Address(printer);
-        var main = await SignIn();
+        var main = await SignInAsManager();
         SavePrinter(address);
         main.Navigate("Printers");
         await Until(() => Shows(main, t => t == "Online"));
@@ -165,14 +126,13 @@ public sealed class ReceiptPrinterJobsTests : IAsyncLifetime
     public async Task PrintFromTheReceiptViewSendsTheReceipt()
     {
         using var printer = Listen();
-        var main = await SignIn();
+        var main = await SignInAsManager();
         SavePrinter(Address(printer));
-        using (var http = new HttpClient())
-            (await http.PostAsJsonAsync(_stub!.BaseUrl + "/customer/orders", new
-            {
-                table_id = "table-1", paid = true, tip = 200,
-                items = new[] { new { menu_item_id = "item-soup", quantity = 2 }, new { menu_item_id = "item-burger", quantity = 1 } },
-            })).EnsureSuccessStatusCode();
+        await Post("/customer/orders", new
+        {
+            table_id = "table-1", paid = true, tip = 200,
+            items = new[] { new { menu_item_id = "item-soup", quantity = 2 }, new { menu_item_id = "item-burger", quantity = 1 } },
+        });
 
         main.Navigate("Orders");
         await Until(() => main.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "Show receipt" && b.IsEffectivelyVisible));
@@ -183,16 +143,5 @@ public sealed class ReceiptPrinterJobsTests : IAsyncLifetime
 
         Assert.Matches(@"TOTAL +\$27\.50", await job);
         await Until(() => Shows(main, t => t == "Sent to 1 printer(s)."));
-    }
-
-    public async Task DisposeAsync()
-    {
-        _main?.Close();
-        ReceiptPrinterProbe.Stop();
-        ReceiptPrinters.Load(Directory.CreateTempSubdirectory("receipt-printers").FullName);
-        AuthService.CurrentUser = null;
-        ApiService.Token = null;
-        AppShell.Current = null;
-        if (_stub != null) await _stub.DisposeAsync();
     }
 }
