@@ -58,7 +58,9 @@ public abstract class JobsTestBase : IAsyncLifetime
 
     protected async Task StartStub(string? service = null)
     {
-        Stub = await StubHost.StartAsync("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"), Path.Combine(Temp, "printed"));
+        // Started off the UI thread: the stand-in's loops must not come back to it, since nothing
+        // pumps it while the runner waits for DisposeAsync.
+        Stub = await Task.Run(() => StubHost.StartAsync("http://127.0.0.1:0", Path.Combine(AppContext.BaseDirectory, "seed.json"), Path.Combine(Temp, "printed")));
         ApiService.BaseUrl = Stub.BaseUrl;
         if (service != null) await SetService(service);
     }
@@ -191,7 +193,7 @@ public abstract class JobsTestBase : IAsyncLifetime
         // Not under Temp, which goes below: whatever runs next may still save the list.
         ReceiptPrinters.Load(Directory.CreateTempSubdirectory("receipt-printers").FullName);
         Http.Dispose();
-        if (Stub != null) await Stub.DisposeAsync();
+        if (Stub != null) await Task.Run(() => Stub.DisposeAsync().AsTask());
         LocalDbService.CloseConnections();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         try { Directory.Delete(Temp, true); } catch { }
