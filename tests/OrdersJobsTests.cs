@@ -199,6 +199,7 @@ public sealed class OrdersJobsTests : JobsTestBase
 
         await Until(() => Label() == "Kitchen Print Pending");
         await ClickRow(page, order.order_id, "Cancel Kitchen Print");
+        await Confirm(main);
         await Until(() => Label() == "Kitchen Print Cancelled");
         lock (Stub.State.Gate) Assert.Equal("skipped", Stub.State.Orders.Single().print_status);
 

@@ -187,7 +187,7 @@ public partial class OrdersPage : UserControl
         flow.Children.Add(actions);
 
         actions.Children.Add(MakeRowButton("Force Kitchen Print", OnForcePrint, new Binding("CanForcePrint")));
-        actions.Children.Add(MakeRowButton("Cancel Kitchen Print", OnPrintOrder, new Binding("CanDontPrint")));
+        actions.Children.Add(MakeRowButton("Cancel Kitchen Print", OnDontPrint, new Binding("CanDontPrint")));
         actions.Children.Add(MakeRowButton("Kitchen Reprint", OnReprint, new Binding("CanReprint")));
         actions.Children.Add(MakeRowButton("Show receipt", OnReceiptOrder, PaidBinding()));
 

@@ -280,6 +280,17 @@ namespace ManagerDesktop.Ava.Pages
         private async void OnReprint(object? s, global::Avalonia.Interactivity.RoutedEventArgs e) =>
             await SendTicket(s, ApiService.ReprintOrder, "Kitchen Reprint");
 
+        private async void OnDontPrint(object? s, global::Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            var o = (s as Control)?.Tag as Order; if (o == null) return;
+            var name = o.order_number.HasValue ? "Order #" + o.order_number.Value : string.IsNullOrEmpty(o.ShortId) ? "this order" : "Order " + o.ShortId;
+            var ask = new ConfirmDialog("Don't Print", name + " will not be printed by the kitchen.\n\nUse this when the order is already with the customer.", "Don't Print", "Cancel", false);
+            await ask.ShowDialog(this);
+            if (!ask.Confirmed) return;
+            try { await ApiService.DontPrintOrder(o.order_id); await Load(); }
+            catch (Exception ex) { await MessageDialog.Info(this, ex.Message, "Can't change that"); }
+        }
+
         /// <summary>After a confirmation, send a kitchen ticket through the server and
         /// reload the page.</summary>
         private async Task SendTicket(object? s, Func<string, Task> send, string title)
