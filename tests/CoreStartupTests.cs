@@ -50,19 +50,8 @@ public class CoreStartupTests
     {
         using var printer = new TcpListener(IPAddress.Parse("127.0.0.77"), 9100);
         printer.Start();
-        var before = Environment.GetEnvironmentVariable("PRINTER_SCAN_NETWORK");
-        try
-        {
-            Environment.SetEnvironmentVariable("PRINTER_SCAN_NETWORK", null);
-            Assert.Empty(await PrinterScanner.ScanNetworkAsync());
-
-            Environment.SetEnvironmentVariable("PRINTER_SCAN_NETWORK", "127.0.0.0/24");
-            var found = await PrinterScanner.ScanNetworkAsync();
-            Assert.Contains(found, f => f.Transport == "network" && f.Target == "127.0.0.77");
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PRINTER_SCAN_NETWORK", before);
-        }
+        // The module initializer points the scan at 127.0.0.0/24 for the whole run.
+        var found = await PrinterScanner.ScanNetworkAsync();
+        Assert.Contains(found, f => f.Transport == "network" && f.Target == "127.0.0.77");
     }
 }

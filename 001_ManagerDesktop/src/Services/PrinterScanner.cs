@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
 namespace ManagerDesktop.Services;
@@ -10,7 +11,7 @@ namespace ManagerDesktop.Services;
 ///
 /// <see cref="Installed"/> lists the printers the operating system has and whether each will
 /// take raw bytes. <see cref="ScanNetworkAsync"/> lists what answers on the printer port
-/// on the network the setting PRINTER_SCAN_NETWORK names.
+/// around this computer, or on the network the setting PRINTER_SCAN_NETWORK names when it is set.
 /// </summary>
 public static class PrinterScanner
 {
@@ -32,12 +33,16 @@ public static class PrinterScanner
         return accepted;
     }
 
-    /// <summary>What is listening on port 9100 on the network PRINTER_SCAN_NETWORK names.</summary>
+    /// <summary>
+    /// What is listening on port 9100 on the network PRINTER_SCAN_NETWORK names, when it is set
+    /// and parses; otherwise around this computer.
+    /// </summary>
     public static async Task<List<Found>> ScanNetworkAsync(CancellationToken ct = default)
     {
         // Port 9100 is the usual raw printing port.
-        var subnets = SubnetsToScan();
-        var hosts = subnets.SelectMany(s => HostsAround(s.address, s.mask)).ToList();
+        var subnets = NamedSubnet() ?? LocalSubnets();
+        // Distinct removes the repeats when two adapters sit on the same subnet.
+        var hosts = subnets.SelectMany(s => HostsAround(s.address, s.mask)).Distinct().ToList();
         var open = await OpenOn(hosts, 9100, ProbeTimeout, ct);
         return open.Select(h => new Found("network", h, $"{h} — network printer")).ToList();
     }
@@ -46,20 +51,73 @@ public static class PrinterScanner
     private static readonly TimeSpan ProbeTimeout = TimeSpan.FromMilliseconds(700);
 
     /// <summary>
-    /// The network named by the setting PRINTER_SCAN_NETWORK, in CIDR form such as
-    /// "127.0.0.0/24". Without it, or when it does not parse as an IPv4 network, nothing is
-    /// scanned: probing the networks this computer's cards are on is not allowed here.
+    /// The IPv4 networks this computer is on, with their masks.
+    ///
+    /// Addresses that aren't on a network aren't scanned: loopback, link-local and tunnels.
+    /// 169.254.x.x in particular is the address a failed DHCP hands out.
     /// </summary>
-    private static List<(IPAddress address, IPAddress mask)> SubnetsToScan()
+    private static List<(IPAddress address, IPAddress mask)> LocalSubnets()
     {
-        var list = new List<(IPAddress, IPAddress)>();
+        // Adapters with an IPv4 gateway are preferred. The others are used only when no
+        // adapter has a gateway.
+        var preferred = new List<(IPAddress, IPAddress)>();
+        var fallback = new List<(IPAddress, IPAddress)>();
+        NetworkInterface[] interfaces;
+        try { interfaces = NetworkInterface.GetAllNetworkInterfaces(); }
+        catch { return preferred; }
+        foreach (var nic in interfaces)
+        {
+            if (nic.OperationalStatus != OperationalStatus.Up) continue;
+            if (nic.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel) continue;
+            IPInterfaceProperties props;
+            try { props = nic.GetIPProperties(); } catch { continue; }
+            var routes = HasIpv4Gateway(props);
+            foreach (var info in props.UnicastAddresses)
+            {
+                var ip = info.Address;
+                if (ip.AddressFamily != AddressFamily.InterNetwork) continue;
+                if (IPAddress.IsLoopback(ip)) continue;
+                var b = ip.GetAddressBytes();
+                if (b[0] == 169 && b[1] == 254) continue;          // APIPA
+                IPAddress mask;
+                try { mask = info.IPv4Mask; } catch { mask = null!; }
+                // A missing or zero mask is taken as a /24.
+                if (mask == null || mask.Equals(IPAddress.Any)) mask = IPAddress.Parse("255.255.255.0");
+                (routes ? preferred : fallback).Add((ip, mask));
+            }
+        }
+        // The fallback adapters are used only when no adapter at all has a gateway.
+        return preferred.Count > 0 ? preferred : fallback;
+    }
+
+    /// <summary>
+    /// True when this adapter has an IPv4 gateway. An adapter can be "Up" with an address on
+    /// it and still reach nothing, so <see cref="LocalSubnets"/> prefers adapters with one.
+    ///
+    /// Falls back to true when the OS won't say.
+    /// </summary>
+    private static bool HasIpv4Gateway(IPInterfaceProperties props)
+    {
+        try
+        {
+            return props.GatewayAddresses.Any(g =>
+                g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any));
+        }
+        catch { return true; }
+    }
+
+    /// <summary>
+    /// The network named by the setting PRINTER_SCAN_NETWORK, in CIDR form such as
+    /// "127.0.0.0/24"; null when it is not set or does not parse as an IPv4 network.
+    /// </summary>
+    private static List<(IPAddress address, IPAddress mask)>? NamedSubnet()
+    {
         if (!IPNetwork.TryParse(Environment.GetEnvironmentVariable("PRINTER_SCAN_NETWORK") ?? "", out var net)
             || net.BaseAddress.AddressFamily != AddressFamily.InterNetwork)
-            return list;
+            return null;
         var mask = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(mask, net.PrefixLength == 0 ? 0 : uint.MaxValue << (32 - net.PrefixLength));
-        list.Add((net.BaseAddress, new IPAddress(mask)));
-        return list;
+        return [(net.BaseAddress, new IPAddress(mask))];
     }
 
     /// <summary>
