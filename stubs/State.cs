@@ -388,19 +388,8 @@ public sealed class StubState
     };
 
     // ── history checksums (§6.5) ──
-    static readonly uint[] CrcTable = Enumerable.Range(0, 256).Select(n =>
-    {
-        var c = (uint)n;
-        for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-        return c;
-    }).ToArray();
-
-    public static uint Crc32(string text)
-    {
-        uint crc = 0xFFFFFFFFu;
-        foreach (var b in Encoding.UTF8.GetBytes(text)) crc = CrcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-        return crc ^ 0xFFFFFFFFu;
-    }
+    // The standard CRC-32 over the UTF-8 bytes, from System.IO.Hashing.
+    public static uint Crc32(string text) => System.IO.Hashing.Crc32.HashToUInt32(Encoding.UTF8.GetBytes(text));
 
     public static string Day(DateTime utc) => utc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     public static string OrderKey(Order o) => o.order_id.ToLowerInvariant().Replace("-", "") + "|" + o.updated_at.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
