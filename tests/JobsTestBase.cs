@@ -114,7 +114,7 @@ public abstract class JobsTestBase : IAsyncLifetime
 
     // The handlers are async void; under the UI thread's own context (not the test runner's) an
     // exception escaping one reaches Dispatcher.UnhandledException, where Until sees it.
-    protected static void OnUi(Action act)
+    internal static void OnUi(Action act)
     {
         var runner = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
@@ -122,7 +122,7 @@ public abstract class JobsTestBase : IAsyncLifetime
         finally { SynchronizationContext.SetSynchronizationContext(runner); }
     }
 
-    protected static void Click(Button b) => OnUi(() => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
+    internal static void Click(Button b) => OnUi(() => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
 
     // Runs the UI thread's jobs and a render tick before each look, so what Until returns on has
     // been drawn, and fails on an exception that escaped a handler.
@@ -153,8 +153,11 @@ public abstract class JobsTestBase : IAsyncLifetime
         return Main.GetVisualDescendants().OfType<T>().First(c => ready?.Invoke(c) ?? true);
     }
 
-    protected static Button ButtonIn(Visual v, string label) =>
+    internal static Button ButtonIn(Visual v, string label) =>
         v.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == label);
+
+    internal static T Named<T>(Visual v, string name) where T : Control =>
+        v.GetVisualDescendants().OfType<T>().Single(c => c.Name == name);
 
     protected static string TextOf(Visual v) =>
         string.Join("\n", v.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text));

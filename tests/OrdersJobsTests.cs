@@ -82,8 +82,8 @@ public sealed class OrdersJobsTests : JobsTestBase
     static string Submit(RefundDialog dialog, string amount)
     {
         dialog.GetVisualDescendants().OfType<TextBox>().Single().Text = amount;
-        Click(dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "BtnRefund"));
-        return dialog.Amount is null ? dialog.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Name == "TxtError").Text! : "";
+        Click(Named<Button>(dialog, "BtnRefund"));
+        return dialog.Amount is null ? Named<TextBlock>(dialog, "TxtError").Text! : "";
     }
 
     // ---- the jobs ------------------------------------------------------------------------------

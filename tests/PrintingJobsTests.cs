@@ -19,6 +19,7 @@ using ManagerDesktop.Services;
 using PrintingDesktop;
 using StubServer;
 using Xunit;
+using static ManagerDesktop.Tests.JobsTestBase;
 using LoginWindow = PrintingDesktop.LoginWindow;
 using MainWindow = PrintingDesktop.MainWindow;
 
@@ -461,9 +462,6 @@ public sealed class PrintingJobsTests : IAsyncLifetime
 
     static IEnumerable<PrinterInfo> Rows(MainWindow m) => m.PrinterList.ItemsSource as IEnumerable<PrinterInfo> ?? [];
 
-    static Button ButtonIn(Visual v, string content) =>
-        v.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content);
-
     static Button? RowButton(Visual v, string content, string printer) =>
         v.GetVisualDescendants().OfType<Button>().SingleOrDefault(b => b.Content as string == content && b.Tag is PrinterInfo p && p.name == printer && b.IsVisible);
 
@@ -474,26 +472,11 @@ public sealed class PrintingJobsTests : IAsyncLifetime
         Click(RowButton(v, content, printer)!);
     }
 
-    static T Named<T>(Visual v, string name) where T : Control =>
-        v.GetVisualDescendants().OfType<T>().Single(c => c.Name == name);
-
     async Task<T> DialogIn<T>(Visual v) where T : Control
     {
         await Until(() => v.GetVisualDescendants().OfType<T>().Any());
         return v.GetVisualDescendants().OfType<T>().Single();
     }
-
-    // Handlers are async void; under the UI thread's own context an exception escaping one reaches
-    // the dispatcher instead of vanishing.
-    static void OnUi(Action act)
-    {
-        var runner = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
-        try { act(); }
-        finally { SynchronizationContext.SetSynchronizationContext(runner); }
-    }
-
-    static void Click(Button b) => OnUi(() => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
 
     static async Task Until(Func<bool> done, int seconds = 10)
     {

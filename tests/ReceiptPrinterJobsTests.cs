@@ -23,9 +23,6 @@ public sealed class ReceiptPrinterJobsTests : JobsTestBase
         return await SignIn();
     }
 
-    static T Named<T>(Control root, string name) where T : Control =>
-        root.GetVisualDescendants().OfType<T>().First(c => c.Name == name);
-
     static Button Labelled(Control root, string text) =>
         root.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == text && b.IsEffectivelyVisible);
 
