@@ -10,7 +10,7 @@ namespace ManagerDesktop.Services;
 /// </summary>
 public static class DesktopStartup
 {
-    /// <summary>Names the server address set when MANAGER_SERVER_URL does not.</summary>
+    /// <summary>The setting that, when set, overrides the server address built into the program.</summary>
     private const string ServerUrlVariable = "MANAGER_SERVER_URL";
 
     /// <summary>The server address built into the program, set by its Program from its own assembly.</summary>
