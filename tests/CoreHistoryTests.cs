@@ -1,5 +1,6 @@
 using ManagerDesktop.Models;
 using ManagerDesktop.Services;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace ManagerDesktop.Tests;
@@ -47,5 +48,28 @@ public class CoreHistoryTests
             ApiService.ResetHandlerForTests();
             ApiService.BaseUrl = baseUrl;
         }
+    }
+
+    [Fact]
+    public void AHistoryFromBeforePaidAmountsCountsRefundsOffWhatWasPaid()
+    {
+        const long restaurant = 4343;
+        var folder = Directory.CreateTempSubdirectory("old-history").FullName;
+        using (var old = new SqliteConnection($"Data Source={HistoryLocation.PathIn(folder, restaurant)}"))
+        {
+            old.Open();
+            using var cmd = old.CreateCommand();
+            cmd.CommandText = """
+                CREATE TABLE orders (order_id TEXT NOT NULL PRIMARY KEY, restaurant_id INTEGER NOT NULL DEFAULT 0, table_id TEXT,
+                    customer_name TEXT, table_name TEXT NOT NULL DEFAULT '', order_number INTEGER, status TEXT NOT NULL DEFAULT '',
+                    payment_status TEXT NOT NULL DEFAULT '', total REAL NOT NULL DEFAULT 0, notes TEXT NOT NULL DEFAULT '',
+                    created_at TEXT NOT NULL DEFAULT '', updated_at TEXT NOT NULL DEFAULT '', refunded REAL NOT NULL DEFAULT 0);
+                INSERT INTO orders (order_id, restaurant_id, status, payment_status, total, refunded, created_at, updated_at)
+                VALUES ('refunded-order', 4343, 'completed', 'paid', 20.0, 5.0, '2025-03-01T12:00:00Z', '2025-03-01T12:00:00Z');
+                """;
+            cmd.ExecuteNonQuery();
+        }
+        LocalDbService.Initialize(folder, restaurant);
+        Assert.Equal(1500, LocalDbService.GetOrder("refunded-order")!.paid_amount);
     }
 }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using ManagerDesktop.Models;
 using ManagerDesktop.Services;
 using Xunit;
 
@@ -38,6 +39,21 @@ public class CoreKitchenTicketTests
         Assert.True(at >= 0, "no raster line in the ticket");
         int rowBytes = bytes[at + 4] | bytes[at + 5] << 8, height = bytes[at + 6] | bytes[at + 7] << 8;
         Assert.Contains(bytes.Skip(at + 8).Take(rowBytes * height), b => b != 0);
+    }
+
+    [Fact]
+    public void AnItemOverSeveralDoubleWidthLinesKeepsItsIndentedLinesWithinTheWidth()
+    {
+        var ticket = new PrintTicket
+        {
+            order_id = "order-123456",
+            items = [new() { quantity = 12, name = "Slow roasted lamb shoulder with rosemary potatoes and minted peas" }],
+        };
+        var item = TicketRenderer.Layout(ticket, 48).SkipWhile(l => !l.Text.StartsWith("12 x")).TakeWhile(l => l.Text != "").ToList();
+        Assert.True(item.Count > 2);
+        Assert.All(item, l => Assert.InRange(TicketRenderer.Columns(l.Text), 1, TicketRenderer.BigWidth(48)));
+        Assert.All(item.Skip(1), l => Assert.StartsWith("  ", l.Text));
+        Assert.Equal(ticket.items[0].name, string.Join(" ", item.Select(l => l.Text.Trim()))[5..]);
     }
 
     [Fact]

@@ -699,6 +699,9 @@ public static class ApiService
         if (!string.IsNullOrEmpty(Token))
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
         var resp = await _http.SendAsync(req);
+        // An error page is not an image: it fails like any other request.
+        if (!resp.IsSuccessStatusCode)
+            throw Failure(req, resp, await resp.Content.ReadAsStringAsync());
         return await resp.Content.ReadAsByteArrayAsync();
     }
 

@@ -106,7 +106,7 @@ public static class LocalDbService
         // asks for ten years back.
         using var b = conn.CreateCommand();
         b.CommandText = """
-            UPDATE orders SET paid_amount = CASE WHEN payment_status = 'paid' THEN total + refunded ELSE 0 END;
+            UPDATE orders SET paid_amount = CASE WHEN payment_status = 'paid' THEN total - refunded ELSE 0 END;
             DELETE FROM order_sync_watermark;
             """;
         b.ExecuteNonQuery();

@@ -480,12 +480,14 @@ public static class LocalPrinters
             s.Write(stdin, 0, stdin.Length);
             s.Flush();
         }
-        // Stdout and stderr are joined, so phrase matching and error messages see both streams.
-        string output = proc.StandardOutput.ReadToEnd() + proc.StandardError.ReadToEnd();
+        // Both streams are read while the process runs, so the wait below is not held up by them.
+        var stdout = proc.StandardOutput.ReadToEndAsync();
+        var stderr = proc.StandardError.ReadToEndAsync();
         // The wait gives up after 20 seconds without killing the process; one still running then
-        // reports exit code -1.
+        // reports exit code -1, with no output.
         proc.WaitForExit(20000);
         exitCode = proc.HasExited ? proc.ExitCode : -1;
-        return output;
+        // Stdout and stderr are joined, so phrase matching and error messages see both streams.
+        return proc.HasExited ? stdout.Result + stderr.Result : "";
     }
 }

@@ -140,9 +140,11 @@ public static class NetworkPrinter
         if (text.Length == 0) return ("", DefaultPort);
 
         int colon = text.LastIndexOf(':');
-        // colon > 0 rules out ":9100" with no host, the next test rules out a trailing colon, and
-        // the "]" test keeps a bracketed address such as "[fe80::1]" whole.
-        if (colon > 0 && colon < text.Length - 1 && !text.EndsWith("]", StringComparison.Ordinal))
+        // colon > 0 rules out ":9100" with no host, the next test rules out a trailing colon, the
+        // "]" test keeps a bracketed address such as "[fe80::1]" whole, and the last keeps an
+        // unbracketed IPv6 address such as "fe80::1" whole.
+        if (colon > 0 && colon < text.Length - 1 && !text.EndsWith("]", StringComparison.Ordinal)
+            && (text.IndexOf(':') == colon || text[colon - 1] == ']'))
         {
             string host = text[..colon].Trim();
             // A tail that is not a number, overflows int or lies outside 1–65535 falls through, so

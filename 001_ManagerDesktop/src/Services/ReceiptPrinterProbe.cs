@@ -90,10 +90,13 @@ public static class ReceiptPrinterProbe
 
                 var (reachable, detail) = await RawPrinting.CanReachAsync(
                     printer.transport, printer.target);
-                // Checked again after the await so a verdict arriving after Stop cannot refill the
-                // cleared state.
-                if (ct.IsCancellationRequested) return;
-                lock (_lock) _state[key] = (reachable, detail);
+                // Checked again after the await, under the lock Stop and Start cancel under, so a
+                // verdict arriving after Stop cannot refill the cleared state.
+                lock (_lock)
+                {
+                    if (ct.IsCancellationRequested) return;
+                    _state[key] = (reachable, detail);
+                }
                 OnChanged?.Invoke();
             }
             lock (_lock)

@@ -147,8 +147,11 @@ public static class TicketRenderer
 
         foreach (var item in t.items ?? new())
         {
-            // Continuation lines get a two-space indent so they read as part of the same item.
+            // Continuation lines get a two-space indent so they read as part of the same item, and
+            // are wrapped again two columns narrower to leave room for it.
             var wrapped = Wrap($"{item.quantity} x {item.name}", BigWidth(cols));
+            if (wrapped.Count > 1)
+                wrapped = wrapped.Take(1).Concat(Wrap(string.Join(" ", wrapped.Skip(1)), BigWidth(cols) - 2)).ToList();
             for (int i = 0; i < wrapped.Count; i++)
                 Line(i == 0 ? wrapped[i] : "  " + wrapped[i], true, false);
             // Notes wrap at two columns less than BigWidth to leave room for the indent. At 48

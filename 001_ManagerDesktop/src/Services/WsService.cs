@@ -581,8 +581,10 @@ public static class WsService
                 // Handlers get a copy, so changes noted while they run go into the next batch.
                 all = new List<string>(_changedOrderIds);
                 _changedOrderIds.Clear();
+                // Put back inside the lock, so an id added after the copy always finds it at 0
+                // and schedules the next timer.
+                Interlocked.Exchange(ref _ordersNotifyScheduled, 0);
             }
-            Interlocked.Exchange(ref _ordersNotifyScheduled, 0);
             RaiseAll(OnOrdersChanged, all);
         });
     }
