@@ -189,6 +189,7 @@ public abstract class JobsTestBase : IAsyncLifetime
         AppShell.Current = null;
         AuthService.CurrentUser = null;
         ApiService.Token = null;
+        ApiService.ResetHandlerForTests();
         App.StartPage = "";
         WsService.PrintAgentEnabled = false;
         WsService.OnPrintJob = null;
@@ -200,6 +201,17 @@ public abstract class JobsTestBase : IAsyncLifetime
         LocalDbService.CloseConnections();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         try { Directory.Delete(Temp, true); } catch { }
+    }
+}
+
+// The app's requests, each passed on once `before` lets it go: a test holds one back, fails it
+// or counts it.
+internal sealed class Gate(Func<HttpRequestMessage, Task> before) : DelegatingHandler(new HttpClientHandler())
+{
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        await before(request);
+        return await base.SendAsync(request, ct);
     }
 }
 

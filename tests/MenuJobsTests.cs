@@ -266,6 +266,19 @@ public sealed class MenuJobsTests : JobsTestBase
         }
         Assert.False(burger.sold_out);
 
+        // Cancel does nothing while the choice is being saved: the dialog closes on the answer.
+        var answer = new TaskCompletionSource();
+        ApiService.UseHandlerForTests(new Gate(r => r.RequestUri!.AbsolutePath.EndsWith("/sold-out") ? answer.Task : Task.CompletedTask));
+        Click(await RowButton("Burger", b => b.Classes.Contains("soldoutcell")));
+        var saving = await Dialog<SoldOutDialog>();
+        Click(saving.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == "BtnIndefinitely"));
+        Click(saving.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Cancel"));
+        await Settle();
+        Assert.NotNull(saving.GetVisualRoot());
+        answer.SetResult();
+        await Until(() => saving.GetVisualRoot() == null && Row("Burger").IsSoldOut);
+        ApiService.ResetHandlerForTests();
+
         // Another device marks a dish sold out: the live connection shows it here at once.
         using var other = new HttpClient { BaseAddress = new Uri(Stub.BaseUrl) };
         var signIn = await other.PostAsJsonAsync("/auth/login/desktop", new

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Platform;
@@ -11,6 +12,7 @@ using ManagerDesktop.Ava;
 using ManagerDesktop.Ava.Dialogs;
 using ManagerDesktop.Ava.Pages;
 using ManagerDesktop.Models;
+using ManagerDesktop.Services;
 using StubServer;
 using Xunit;
 using AppTable = ManagerDesktop.Models.Table;
@@ -48,6 +50,12 @@ public sealed class PagesJobsTests : JobsTestBase
         Click(await One(() => Tagged<AppTable>(page, "Open Link").Where(b => ((AppTable)b.Tag!).id == "table-1")));
         await Until(() => _seams.Opened.Count == 1);
         Assert.Equal(link, _seams.Opened[0].ToString());
+
+        // A table the server no longer has gives no QR: the error shows and nothing is saved.
+        lock (Stub.State.Gate) Stub.State.Tables.RemoveAll(t => t.name == "Patio Big");
+        Click(await One(() => Tagged<AppTable>(page, "↓ QR Code").Where(b => ((AppTable)b.Tag!).name == "Patio Big")));
+        Assert.Contains("Table not found", TextOf(await Dialog<MessageDialogView>()));
+        Assert.Equal(Documents.Qr(link), _seams.Saved());
     }
 
     [AvaloniaFact]
@@ -129,6 +137,24 @@ public sealed class PagesJobsTests : JobsTestBase
         Click(invoices.BtnPayInvoice);
         await Until(() => _seams.Opened.Count == 1);
         Assert.Equal($"{Stub.BaseUrl}/checkout/pay-invoices", _seams.Opened[0].ToString());
+
+        // A page that fails to load leaves paging open on the page still shown, to try again.
+        lock (Stub.State.Gate)
+            for (var i = 0; i < 9; i++) Stub.State.Bill.invoices.Add(JsonSerializer.SerializeToElement(new { id = 9100 + i, is_paid = true }));
+        var down = true;
+        ApiService.UseHandlerForTests(new Gate(r => down && r.RequestUri!.Query == "?page=2"
+            ? Task.FromException(new HttpRequestException("server down")) : Task.CompletedTask));
+        await Open<CreditsPage>(Main.BtnCredits);
+        var paged = await Open<InvoicePage>(Main.BtnInvoices);
+        await Until(() => paged.BtnNext.IsEnabled);
+        Click(paged.BtnNext);
+        await Until(() => paged.TxtError.IsVisible);
+        Assert.StartsWith("Page 1 of 2", paged.TxtPage.Text);
+        Assert.True(paged.BtnNext.IsEnabled);
+        down = false;
+        Click(paged.BtnNext);
+        await Until(() => paged.TxtPage.Text!.StartsWith("Page 2 of 2"));
+        Assert.Equal(9108L, Assert.Single((IEnumerable<InvoiceEntry>)paged.InvoiceGrid.ItemsSource!).id);
     }
 
     // The sidebar's service check: "none" and "inactive" stop a page with their own text and lead to

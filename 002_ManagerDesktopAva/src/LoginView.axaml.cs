@@ -44,7 +44,8 @@ public partial class LoginView : UserControl
 
     private void OnKeyDown(object? sender, Avalonia.Input.KeyEventArgs e)
     {
-        if (e.Key == Avalonia.Input.Key.Enter)
+        // Not while a sign-in is out: DoLogin disables the button until it ends.
+        if (e.Key == Avalonia.Input.Key.Enter && BtnLogin.IsEnabled)
             _ = DoLogin(_conflict != null);
     }
 

@@ -261,6 +261,8 @@ public class PrinterTargetPicker : StackPanel
 
     private void OnAddressTyped(object? s, TextChangedEventArgs e)
     {
+        // Text set by Prefill or by a picked entry is not the user typing.
+        if (_syncing) return;
         var typed = (_address.Text ?? "").Trim();
         // Emptying the box leaves the list selection as it was and raises nothing.
         if (typed.Length == 0) return;

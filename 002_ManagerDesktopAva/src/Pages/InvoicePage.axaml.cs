@@ -10,6 +10,7 @@ namespace ManagerDesktop.Ava.Pages;
 public partial class InvoicePage : UserControl
 {
     private int _page = 1;
+    private int _shownPage = 1;
     private int _totalPages = 1;
 
     public InvoicePage()
@@ -39,6 +40,7 @@ public partial class InvoicePage : UserControl
             // A null response counts as a single page, which leaves Next disabled.
             _totalPages = r?.total_pages ?? 1;
             TxtPage.Text = $"Page {_page} of {_totalPages}  ({r?.total ?? 0} total)";
+            _shownPage = _page;
             BtnPrev.IsEnabled = _page > 1;
             BtnNext.IsEnabled = _page < _totalPages;
 
@@ -52,7 +54,14 @@ public partial class InvoicePage : UserControl
             }
             else BtnPayInvoice.IsVisible = false;
         }
-        catch (Exception ex) { TxtError.Text = ex.Message; TxtError.IsVisible = true; }
+        catch (Exception ex)
+        {
+            TxtError.Text = ex.Message; TxtError.IsVisible = true;
+            // Back to the page still shown, with paging open again, so the same step can be retried.
+            _page = _shownPage;
+            BtnPrev.IsEnabled = _page > 1;
+            BtnNext.IsEnabled = _page < _totalPages;
+        }
         finally { TxtLoading.IsVisible = false; }
     }
 

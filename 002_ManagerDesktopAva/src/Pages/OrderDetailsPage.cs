@@ -159,8 +159,8 @@ public partial class OrderDetailsPage : UserControl
 
         // an unpaid order can be marked paid now
         BtnPay.IsVisible = !paid && _localCopy == null;
-        // only an open order can be finished by hand
-        BtnCompleteOrder.IsVisible = _localCopy == null && o.status is not ("completed" or "cancelled");
+        // only an open order can be finished by hand; a timed-out one is already finished
+        BtnCompleteOrder.IsVisible = _localCopy == null && o.status is not ("completed" or "cancelled" or "timeout");
 
         TxtLocalCopy.Text = _localCopy ?? "";
         TxtLocalCopy.IsVisible = _localCopy != null;

@@ -85,7 +85,8 @@ public class SoldOutDialog : Dialogs.DialogBase
 
         var cancel = new Button { Content = "Cancel", HorizontalAlignment = HorizontalAlignment.Right };
         cancel.Classes.Add("ghost");
-        cancel.Click += (_, _) => Close(false);
+        // Not while a save is out: the change it makes is the caller's to show.
+        cancel.Click += (_, _) => { if (!_saving) Close(false); };
         panel.Children.Add(cancel);
 
         Content = panel;

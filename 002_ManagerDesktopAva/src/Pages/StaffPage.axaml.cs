@@ -32,7 +32,7 @@ namespace ManagerDesktop.Ava.Pages
                 GridStaff.ItemsSource = _staff;
                 TxtSub.Text = $"{_staff.Count} accounts";
             }
-            catch { }
+            catch (System.Exception ex) { await MessageDialog.Info(Owner!, ex.Message, "Error"); }
         }
 
         private async void OnAddChef(object? s, RoutedEventArgs e) => await AddRole("chef");

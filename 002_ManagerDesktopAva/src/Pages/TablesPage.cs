@@ -42,7 +42,7 @@ public partial class TablesPage : UserControl
                           "Tables and counters together count towards your plan";
             TxtEmpty.IsVisible = _tables.Count == 0;
         }
-        catch { /* ignore */ }
+        catch (Exception ex) { await MessageDialog.Info(Owner, ex.Message, "Error"); }
     }
 
     async void OnAdd(object? s, RoutedEventArgs e) => await OpenDialog(null, "table");

@@ -105,7 +105,7 @@ public partial class TakeAwayPage : UserControl
             using var ms = new MemoryStream(bytes);
             ImgQR.Source = new Bitmap(ms);
         }
-        catch { }
+        catch (Exception ex) { await MessageDialog.Info(Owner, ex.Message, "Error"); }
     }
 
     // Reload and re-show the rush card (after reconnecting or when the refresh timer fires).
@@ -116,7 +116,8 @@ public partial class TakeAwayPage : UserControl
             var r = await ApiService.GetRestaurant();
             if (r != null) ShowRush(r);
         }
-        catch { }
+        // The refresh timer stopped itself before this load, so it is scheduled again.
+        catch { ShowStatus(); }
     }
 
     void ShowRush(Restaurant rest)
