@@ -9,6 +9,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Platform;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -87,10 +88,20 @@ public sealed class PrintingJobsTests : IAsyncLifetime
         await Until(() => login.TxtError.IsVisible);
         Assert.Contains("Invalid credentials", login.TxtError.Text);
 
+        // Enter pressed again while the sign-in is out starts no second one.
+        var signIns = 0;
+        ApiService.UseHandlerForTests(new Gate(r =>
+        {
+            if (r.RequestUri!.AbsolutePath.EndsWith("/auth/login")) Interlocked.Increment(ref signIns);
+            return Task.CompletedTask;
+        }));
         login.TxtPassword.Text = "printing-pass";
-        Click(login.BtnSignIn);
+        void Enter() => login.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        OnUi(() => { Enter(); Enter(); });
         var main = await Main();
         Assert.Equal("Kitchen", Assert.Single(Rows(main)).name);
+        Assert.Equal(1, signIns);
+        Assert.Single(_opened.OfType<MainWindow>());
     }
 
     [AvaloniaFact]
@@ -514,6 +525,7 @@ public sealed class PrintingJobsTests : IAsyncLifetime
         OrderPrinters.ResetForTests();
         PrinterProbe.ResetForTests();
         ApiService.Token = null;
+        ApiService.ResetHandlerForTests();
         AuthService.CurrentUser = null;
         ApiService.BaseUrl = _baseUrlBefore;
         await Task.Run(() => _stub.DisposeAsync().AsTask());

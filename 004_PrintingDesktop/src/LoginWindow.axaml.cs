@@ -28,9 +28,10 @@ public partial class LoginWindow : Window
         if (PrintingApp.StartupError != null)
             ShowError("Local setup problem: " + PrintingApp.StartupError);
 
-        // While a conflict is pending, Enter means "Sign in anyway", not a fresh plain sign-in.
+        // While a conflict is pending, Enter means "Sign in anyway", not a fresh plain sign-in, and
+        // while a sign-in is out (DoLogin disables the buttons) it means nothing.
         // The task is discarded, but DoLogin catches its own exceptions.
-        KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = DoLogin(force: _conflict != null); };
+        KeyDown += (_, e) => { if (e.Key == Key.Enter && BtnSignIn.IsEnabled) _ = DoLogin(force: _conflict != null); };
     }
 
     private async void OnSignIn(object? sender, Avalonia.Interactivity.RoutedEventArgs e)

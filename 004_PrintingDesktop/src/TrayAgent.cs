@@ -440,7 +440,9 @@ namespace PrintingDesktop
         static WindowIcon LoadIcon()
         {
             Uri uri = new("avares://ObsaVel/Assets/tray.png");
-            return new WindowIcon(AssetLoader.Open(uri));
+            // The icon is read from the stream at once, so the stream is closed after.
+            using var stream = AssetLoader.Open(uri);
+            return new WindowIcon(stream);
         }
 
         /// <summary>
