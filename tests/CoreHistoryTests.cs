@@ -8,12 +8,6 @@ namespace ManagerDesktop.Tests;
 [Collection(CoreStatics.Name)]
 public class CoreHistoryTests
 {
-    private sealed class Offline : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            throw new HttpRequestException("server down");
-    }
-
     [Fact]
     public async Task SyncedOrdersComeBackPagedInTheSortsOrderWhenTheServerIsDown()
     {
@@ -30,7 +24,7 @@ public class CoreHistoryTests
 
         var baseUrl = ApiService.BaseUrl;
         ApiService.BaseUrl = "http://127.0.0.1:5080";
-        ApiService.UseHandlerForTests(new Offline());
+        ApiService.UseHandlerForTests(new Gate(_ => Task.FromException(new HttpRequestException("server down"))));
         try
         {
             var first = await OrderSearch.ReadPage(restaurant, "unpaid_first", 0, 2);

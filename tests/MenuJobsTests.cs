@@ -277,7 +277,6 @@ public sealed class MenuJobsTests : JobsTestBase
         Assert.NotNull(saving.GetVisualRoot());
         answer.SetResult();
         await Until(() => saving.GetVisualRoot() == null && Row("Burger").IsSoldOut);
-        ApiService.ResetHandlerForTests();
 
         // Another device marks a dish sold out: the live connection shows it here at once.
         using var other = new HttpClient { BaseAddress = new Uri(Stub.BaseUrl) };
