@@ -246,22 +246,22 @@ public static partial class LinePicture
                 if (!ReferenceEquals(fonts[i], native) && ReadingOf(elements[i]) == Reading.Neither
                     && !Numeric(elements[i]) && native.Has(elements[i]))
                     fonts[i] = native;
-        var bounds = new List<(Typeface font, StringBuilder text)>();
+        var runs = new List<(Typeface font, StringBuilder text)>();
         for (int i = 0; i < elements.Count; i++)
         {
             // Reference comparison is enough because FaceOf and Fallbacks return one shared
             // Typeface per face.
-            if (bounds.Count > 0 && ReferenceEquals(bounds[^1].font, fonts[i]))
-                bounds[^1].text.Append(elements[i]);
+            if (runs.Count > 0 && ReferenceEquals(runs[^1].font, fonts[i]))
+                runs[^1].text.Append(elements[i]);
             else
-                bounds.Add((fonts[i], new StringBuilder(elements[i])));
+                runs.Add((fonts[i], new StringBuilder(elements[i])));
         }
         // Only the order of the runs is reversed here; the text inside each run is handed to Shape
         // as it stands.
-        if (backwards) bounds.Reverse();
+        if (backwards) runs.Reverse();
 
         var shaped = new Shaped();
-        foreach (var (font, text) in bounds)
+        foreach (var (font, text) in runs)
         {
             var run = font.Shape(text.ToString(), size);
             shaped.Runs.Add(run);
