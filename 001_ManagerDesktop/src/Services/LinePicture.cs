@@ -452,7 +452,7 @@ public static partial class LinePicture
                         };
                         using var builder = new SKTextBlobBuilder();
                         var buffer = builder.AllocatePositionedRun(font, run.Glyphs.Length);
-                        ((SKRunBuffer)buffer).SetGlyphs(run.Glyphs);
+                        buffer.SetGlyphs(run.Glyphs);
                         buffer.SetPositions(run.Positions);
                         using var blob = builder.Build();
                         if (blob != null) canvas.DrawText(blob, dx, 0, ink);
@@ -474,7 +474,7 @@ public static partial class LinePicture
         int rowBytes = (cols * DotsPerColumn + 7) / 8;
         int height = LineDots * stretch;
         float size = FontDots * stretch;
-        float column = (float)DotsPerColumn * stretch;
+        float column = DotsPerColumn * stretch;
         // Paper width in dots. For example, 32 normal columns × 12 gives 384.
         float paper = (line.Big ? TicketRenderer.BigWidth(cols) : cols) * column;
 
