@@ -528,7 +528,7 @@ public static partial class LinePicture
             // Bgra8888 stores blue, green, red, alpha in that order, so red is at p + 2.
             int p = y * stride + x * 4; // bgra
             if (Dark(pixels[p + 2], pixels[p + 1], pixels[p])) // red, green, blue
-                raster[8 + y * rowBytes + (x >> 3)] |= (byte)(Threshold >> (x & 7));
+                raster[8 + y * rowBytes + (x >> 3)] |= (byte)(0x80 >> (x & 7));
         }
         return raster;
     }
@@ -539,7 +539,7 @@ public static partial class LinePicture
         // Integer weights of 299, 587 and 114 per 1000. For example, (200, 150, 100) gives 159.
         int luminance = (r * 299 + g * 587 + b * 114) / 1000;
         // A pixel whose channels are far apart is a coloured edge and is held to the higher threshold.
-        bool colour = Math.Max(r, Math.Max(g, b)) - Math.Min(r, Math.Min(g, b)) > FontDots;
+        bool colour = Math.Max(r, Math.Max(g, b)) - Math.Min(r, Math.Min(g, b)) > 24;
         // A grey (159, 159, 159) stays white, but (200, 150, 100), with a channel spread of 100,
         // is held to 200 and prints.
         return luminance < (colour ? ColourThreshold : Threshold);
