@@ -30,7 +30,7 @@ public sealed record OrderPrinter(string Id, string Name, string Address, string
         Name: name ?? "",
         Address: (address ?? "").Trim(),
         Mac: MacResolver.Normalise(mac ?? ""),
-        PaperColumns: TicketRenderer.NormaliseColumns(paperColumns) == paperColumns ? paperColumns : 48,
+        PaperColumns: TicketRenderer.NormaliseColumns(paperColumns) == paperColumns ? paperColumns : TicketRenderer.Columns80mm,
         MediaType: mediaType == "text/plain" ? "text/plain" : "application/octet-stream",
         Copies: copies < 1 ? 1 : copies);
 }
@@ -81,7 +81,7 @@ public static class OrderPrinters
             if (row.ValueKind != JsonValueKind.Object) continue;
             list.Add(OrderPrinter.Create(
                 Str(row, "id"), Str(row, "name"), Str(row, "address"), Str(row, "mac"),
-                Int(row, "paper_columns", 48), Str(row, "media_type"), Int(row, "copies", 1)));
+                Int(row, "paper_columns", TicketRenderer.Columns80mm), Str(row, "media_type"), Int(row, "copies", 1)));
         }
         return list;
     }

@@ -216,7 +216,7 @@ public class ReceiptPrinter : INotifyPropertyChanged
     /// Only 32 columns shows as 58mm; every other width is labelled 80mm.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore]
-    public string PaperLabel => paper_columns == 32 ? "58mm" : "80mm";
+    public string PaperLabel => paper_columns == TicketRenderer.Columns58mm ? "58mm" : "80mm";
 
     [System.Text.Json.Serialization.JsonIgnore]
     public string FormatLabel =>
@@ -226,7 +226,7 @@ public class ReceiptPrinter : INotifyPropertyChanged
     /// <summary>
     /// Paper width in printable characters: 48 for 80mm rolls, 32 for 58mm ones.
     /// </summary>
-    public int paper_columns { get; set; } = 48;
+    public int paper_columns { get; set; } = TicketRenderer.Columns80mm;
 
     /// <summary>Content type the printed bytes are sent as. ESC/POS unless told otherwise.</summary>
     public string media_type { get; set; } = "application/octet-stream";

@@ -139,7 +139,7 @@ public static class ReceiptPrinting
     {
         var reference = ReceiptPrinters.Ready.FirstOrDefault();
         // With no ready printer the preview uses 48 columns, the 80mm width.
-        var columns = reference?.paper_columns ?? 48;
+        var columns = reference?.paper_columns ?? TicketRenderer.Columns80mm;
 
         // The preview box wants lines, which is what the plain-text rendering is.
         var bytes = ReceiptRenderer.Render(receipt, "text/plain", columns);
