@@ -43,7 +43,7 @@ public static class PrinterScanner
         var subnets = NamedSubnet() ?? LocalSubnets();
         // Distinct removes the repeats when two adapters sit on the same subnet.
         var hosts = subnets.SelectMany(s => HostsAround(s.address, s.mask)).Distinct().ToList();
-        var open = await OpenOn(hosts, 9100, ProbeTimeout, ct);
+        var open = await OpenOn(hosts, NetworkPrinter.DefaultPort, ProbeTimeout, ct);
         return open.Select(h => new Found("network", h, $"{h} — network printer")).ToList();
     }
 
