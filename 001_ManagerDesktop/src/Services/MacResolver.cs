@@ -232,14 +232,14 @@ public static class MacResolver
 
         hex = hex.ToUpperInvariant();
         if (hex == "000000000000") return "";      // all-zero — treated as unknown
-        var out_ = new StringBuilder(17);
+        var formatted = new StringBuilder(17);
         // A colon goes before every pair after the first: "A1B2C3D4E5F6" becomes
         // "A1:B2:C3:D4:E5:F6".
         for (int i = 0; i < 12; i += 2)
         {
-            if (i > 0) out_.Append(':');
-            out_.Append(hex, i, 2);
+            if (i > 0) formatted.Append(':');
+            formatted.Append(hex, i, 2);
         }
-        return out_.ToString();
+        return formatted.ToString();
     }
 }
