@@ -64,7 +64,7 @@ public static class ReceiptPrinterProbe
         if (printer == null || !printer.IsReady) return (null, "");
         lock (_lock)
             return _state.TryGetValue(KeyOf(printer), out var entry)
-                ? ((bool?)entry.ok, entry.detail)
+                ? (entry.ok, entry.detail)
                 : (null, "");
     }
 
