@@ -82,8 +82,8 @@ public static class ReceiptPdf
     private static bool IsMark(Rune r)
     {
         var category = Rune.GetUnicodeCategory(r);
-        return category is System.Globalization.UnicodeCategory.NonSpacingMark
-            or System.Globalization.UnicodeCategory.SpacingCombiningMark
-            or System.Globalization.UnicodeCategory.EnclosingMark;
+        return category is UnicodeCategory.NonSpacingMark
+            or UnicodeCategory.SpacingCombiningMark
+            or UnicodeCategory.EnclosingMark;
     }
 }

@@ -30,7 +30,7 @@ public static class ReceiptRenderer
     /// What a <i>printer</i> is sent — the same layout, emitted for the printer's width.
     /// Plain text is unchanged.
     /// </summary>
-    public static byte[] RenderForPrinter(Models.Receipt receipt, string mediaType, int columns)
+    public static byte[] RenderForPrinter(Receipt receipt, string mediaType, int columns)
     {
         // One normaliser across Render and RenderForPrinter, so the two paths agree on a width.
         columns = Services.TicketRenderer.NormaliseColumns(columns);
