@@ -59,12 +59,12 @@ public static class LocalReceipt
         var (items, cancelled, subtotal) = ReceiptPrinting.DishLines(order.items);
 
         var addons = new List<ReceiptAddon>();
-        // addonTax sums every add-on amount and is subtracted from the total to get the fee. For
+        // addonsTotal sums every add-on amount and is subtracted from the total to get the fee. For
         // example, total 5000, tip 500, subtotal 4000 and add-ons 300 give fees_cents 200.
-        long addonTax = 0;
+        long addonsTotal = 0;
         foreach (var a in order.price_addons)
         {
-            addonTax += a.amount_cents;
+            addonsTotal += a.amount_cents;
             addons.Add(new ReceiptAddon { name = a.name, amount_cents = a.amount_cents });
         }
 
@@ -95,7 +95,7 @@ public static class LocalReceipt
             addons = addons,
             subtotal_cents = subtotal,
             // `total` minus every named slice is the service fee, whatever it is.
-            fees_cents = order.total - order.tip - subtotal - addonTax,
+            fees_cents = order.total - order.tip - subtotal - addonsTotal,
             tip_cents = order.tip,
             total_cents = order.total,
             net_paid_cents = order.NetPaid,
