@@ -61,9 +61,9 @@ namespace ManagerDesktop.Ava.Pages
         private async void OnAddReceiptPrinter(object? s, RoutedEventArgs e)
         {
             // Checked only when adding; editing never counts against the limit.
-            if (ReceiptPrinters.All.Count >= 10)
+            if (ReceiptPrinters.All.Count >= ReceiptPrinters.MaxPrinters)
             {
-                ShowError($"This computer already has {10} receipt printers.");
+                ShowError($"This computer already has {ReceiptPrinters.MaxPrinters} receipt printers.");
                 return;
             }
             await OpenReceiptSetup(new ReceiptPrinterSetupDialog(null,
