@@ -34,7 +34,7 @@ namespace ManagerDesktop.Ava.Pages
             // min(1200, max(300, 480)) = 480, and Whole is 1600.
             double widest = Math.Min(width, WidthOf(height));
             // A quarter of the widest, but not below MinWidth and not above the widest.
-            double narrowest = Math.Min(widest, Math.Max(widest / 4, MinWidth));
+            double narrowest = Math.Min(widest, Math.Max(widest / MaxZoom, MinWidth));
             // Whole can be wider than Widest. At 1600 its 4:3 height is 1200, which is taller than
             // a 900-high picture.
             return (widest, narrowest, Math.Max(width, WidthOf(height)));
