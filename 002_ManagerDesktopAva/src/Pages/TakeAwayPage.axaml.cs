@@ -20,7 +20,7 @@ public partial class TakeAwayPage : UserControl
     static bool IsCashier => AuthService.CurrentUser?.role == "cashier";
     string _restaurantUrl = "";
     TakeawayPause _pause = new();
-    TakeawayBusy _busy = new() { minutes = 15 };
+    TakeawayBusy _busy = new() { minutes = TakeawayRushDialog.FirstMinutes };
     bool _laterTimes;   // from pickup times
     Models.OpeningState? _opening;
     readonly DispatcherTimer _refresh = new();
@@ -126,7 +126,7 @@ public partial class TakeAwayPage : UserControl
         // times.
         _laterTimes = rest.pickup_times?.later_times ?? false;
         _pause = rest.takeaway_pause ?? new TakeawayPause();
-        _busy = rest.takeaway_busy ?? new TakeawayBusy { minutes = 15 };
+        _busy = rest.takeaway_busy ?? new TakeawayBusy { minutes = TakeawayRushDialog.FirstMinutes };
         ShowOpening(rest.opening);
     }
 
