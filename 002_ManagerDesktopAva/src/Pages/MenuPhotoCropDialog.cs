@@ -327,10 +327,10 @@ public partial class MenuPhotoCropDialog : DialogBase
             // gives a scale of about 0.683 and a 2048-wide preview. The sides below swap when
             // sideways, and each is at least 1.
             var scale = Math.Min(1.0, ShownSide / (double)Math.Max(decoded.Width, decoded.Height));
-            var lack = Math.Max(1, (int)Math.Round((sideways ? decoded.Height : decoded.Width) * scale));
-            var up = Math.Max(1, (int)Math.Round((sideways ? decoded.Width : decoded.Height) * scale));
+            var shownWidth = Math.Max(1, (int)Math.Round((sideways ? decoded.Height : decoded.Width) * scale));
+            var shownHeight = Math.Max(1, (int)Math.Round((sideways ? decoded.Width : decoded.Height) * scale));
             using var upright = MenuPhotoFit.Upright(decoded, origin, sideways,
-                lack, up, SKColors.White);
+                shownWidth, shownHeight, SKColors.White);
             // Upright clears to white first, so transparent areas come out white in the JPEG the
             // preview is read from.
             using var encoded = upright.Encode(SKEncodedImageFormat.Jpeg, 90);
