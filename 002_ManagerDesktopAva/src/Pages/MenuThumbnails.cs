@@ -235,11 +235,10 @@ public static class MenuThumbnails
             var standing = sideways ? full.Width : full.Height;
             // With 500x375 shown upright: factor 108/375 = 0.288, width 144, height 108.
             var factor = (double)Side / Math.Min(shown, standing);
-            // Math.Max stops rounding from leaving a gap under Side; longer is the upright width
-            // and shorter the upright height.
-            var longer = Math.Max(Side, (int)Math.Round(shown * factor));
-            var shorter = Math.Max(Side, (int)Math.Round(standing * factor));
-            using var upright = MenuPhotoFit.Upright(full, origin, sideways, longer, shorter, SKColors.Transparent);
+            // Math.Max stops rounding from leaving a gap under Side.
+            var width = Math.Max(Side, (int)Math.Round(shown * factor));
+            var height = Math.Max(Side, (int)Math.Round(standing * factor));
+            using var upright = MenuPhotoFit.Upright(full, origin, sideways, width, height, SKColors.Transparent);
             using var square = new SKBitmap(Side, Side, false);
             using (var canvas = new SKCanvas(square))
             {
@@ -248,7 +247,7 @@ public static class MenuThumbnails
                 // Integer division centres the picture. Offsets are zero or negative because both
                 // sizes are at least Side; a 144 wide picture is drawn at x = -18, cutting 18
                 // pixels each side.
-                canvas.DrawBitmap(upright, (Side - longer) / 2, (Side - shorter) / 2);
+                canvas.DrawBitmap(upright, (Side - width) / 2, (Side - height) / 2);
             }
             using var encoded = square.Encode(SKEncodedImageFormat.Png, 100);
             return encoded?.ToArray();
