@@ -24,9 +24,9 @@ public class CategoryDialog : DialogBase
         Lbl(p, "Name *"); _name.Margin = new(0,0,0,12); p.Children.Add(_name);
         Lbl(p, "Sort Order"); _sort.Margin = new(0,0,0,16); p.Children.Add(_sort);
         var btns = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8 };
-        var ca = new Button { Content = "Cancel" }; ca.Classes.Add("ghost"); ca.Click += (_,_) => Close(false);
+        var cancel = new Button { Content = "Cancel" }; cancel.Classes.Add("ghost"); cancel.Click += (_,_) => Close(false);
         var ok = new Button { Content = "OK" }; ok.Classes.Add("accent"); ok.Click += Ok;
-        btns.Children.Add(ca); btns.Children.Add(ok); p.Children.Add(btns);
+        btns.Children.Add(cancel); btns.Children.Add(ok); p.Children.Add(btns);
         Content = p;
         // Filled only when editing; a new category starts with both boxes empty.
         if (editing != null) { _name.Text = editing.name; _sort.Text = editing.sort_order.ToString(); }

@@ -78,7 +78,7 @@ namespace ManagerDesktop.Ava.Pages
         /// </summary>
         private void ApplySoldOut(IReadOnlyList<SoldOutChange> changes)
         {
-            foreach (var b in changes) TakeSoldOut(b.id, b);
+            foreach (var change in changes) TakeSoldOut(change.id, change);
         }
 
         private void TakeSoldOut(string id, SoldOutChange state)

@@ -86,8 +86,8 @@ namespace ManagerDesktop.Ava.Pages
         {
             if (s is Button b && b.Tag is StaffMember sm)
             {
-                bool c = await MessageDialog.Confirm(Owner!, $"Remove \"{sm.name}\"?", "Confirm");
-                if (!c) return;
+                bool confirmed = await MessageDialog.Confirm(Owner!, $"Remove \"{sm.name}\"?", "Confirm");
+                if (!confirmed) return;
                 try
                 {
                     await ApiService.DeleteStaff(sm.id);
