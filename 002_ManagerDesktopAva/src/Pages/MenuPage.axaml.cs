@@ -34,7 +34,7 @@ namespace ManagerDesktop.Ava.Pages
         private readonly Dictionary<string, Task<Avalonia.Media.Imaging.Bitmap>> _photos = new();
         // Thumbnails of photos waiting to be saved, by the photo itself, so
         // version 2 of a file an operator swaps in never reuses version 1.
-        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<MenuPhoto, Task<Avalonia.Media.Imaging.Bitmap>> _heldPhotos = new();
+        private readonly ConditionalWeakTable<MenuPhoto, Task<Avalonia.Media.Imaging.Bitmap>> _heldPhotos = new();
 
         // A cashier marks dishes sold out; that's their whole job on this
         // screen, so the rest of the editing UI is hidden from them.
@@ -111,8 +111,7 @@ namespace ManagerDesktop.Ava.Pages
             try
             {
                 await ApiService.GetRestaurant();
-                var loadedCats  = await ApiService.GetCategories();
-                var cats  = loadedCats ?? new List<DCategory>();
+                var cats  = await ApiService.GetCategories() ?? new List<DCategory>();
                 var items = await ApiService.GetMenuItems() ?? new List<DMenuItem>();
                 _serverCats  = cats;
                 _serverItems = items;
