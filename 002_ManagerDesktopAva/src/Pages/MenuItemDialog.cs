@@ -60,7 +60,7 @@ public class MenuItemDialog : DialogBase
         Grid.SetColumn(priceCol, 0);
         row.Children.Add(priceCol);
 
-        _cat.Items.Add(new ComboBoxItem { Content = "None", Tag = (string?)null });
+        _cat.Items.Add(new ComboBoxItem { Content = "None", Tag = null });
         foreach (var c in cats)
             _cat.Items.Add(new ComboBoxItem { Content = c.name, Tag = c.id });
         _cat.SelectedIndex = 0;

@@ -60,7 +60,7 @@ public static class MenuPhotoFit
         var longest = Math.Max(chosen.Width, chosen.Height);
         // Starts at the part's own long side or LongSide, whichever is less, so a small part is
         // never enlarged. A 3000 × 2000 part starts at 1200, giving 1200 × 800.
-        var side = Math.Min(LongSide, (int)Math.Round((double)longest));
+        var side = Math.Min(LongSide, (int)Math.Round(longest));
         for (; ; )
         {
             var shrink = side / longest;
