@@ -20,9 +20,9 @@ internal static class Program
         App.SpikeMode = System.Linq.Enumerable.Contains(args, "--spike");
         App.ShellMode = System.Linq.Enumerable.Contains(args, "--shell");
         // With several --page= arguments the last one wins.
-        foreach (var a in args)
-            if (a.StartsWith("--page="))
-                App.StartPage = a["--page=".Length..];
+        foreach (var arg in args)
+            if (arg.StartsWith("--page="))
+                App.StartPage = arg["--page=".Length..];
         // --spike   : open the spike window
         // --shell   : open the main window shell directly
         // --page=X  : start on page X
