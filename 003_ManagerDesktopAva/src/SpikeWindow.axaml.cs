@@ -3,7 +3,7 @@ using ManagerDesktop.Ava.Pages;
 
 namespace ManagerDesktop.Ava;
 
-/// <summary>Spike window — hosts the ported Avalonia pages in tabs
+/// <summary>Spike window — hosts the Tables and Menu pages in tabs
 /// so they can be checked on their own.</summary>
 public partial class SpikeWindow : Window
 {
