@@ -30,9 +30,9 @@ namespace PrintingDesktop
             InitializeComponent();
             TxtTitle.Text = "Printers · " + (AuthService.CurrentUser?.name ?? "Printing");
 
-            var chefUrl = AuthService.CurrentUser?.restaurant_url ?? "";
-            TxtRestaurantUrl.Text = chefUrl;
-            PanelRestaurantUrl.IsVisible = chefUrl.Length > 0;
+            var restaurantUrl = AuthService.CurrentUser?.restaurant_url ?? "";
+            TxtRestaurantUrl.Text = restaurantUrl;
+            PanelRestaurantUrl.IsVisible = restaurantUrl.Length > 0;
 
             TrayAgent.Attach(this);
             Closing += OnClosing;
@@ -155,9 +155,9 @@ namespace PrintingDesktop
         {
             try
             {
-                var s = await ApiService.GetPrintSettings();
+                var settings = await ApiService.GetPrintSettings();
                 // A null reply keeps the previous settings rather than resetting them to defaults.
-                _settings = s ?? _settings;
+                _settings = settings ?? _settings;
                 ApplyCatchUp();
 
                 var list = await ApiService.GetPrinters();
