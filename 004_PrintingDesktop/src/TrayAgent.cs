@@ -65,8 +65,8 @@ namespace PrintingDesktop
             // The mode is set before any window opens, so no close ends the app while it runs
             // behind the icon.
             if (Application.Current?.ApplicationLifetime
-                is IClassicDesktopStyleApplicationLifetime backing)
-                backing.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                is IClassicDesktopStyleApplicationLifetime desktop)
+                desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
             try
             {
@@ -312,12 +312,12 @@ namespace PrintingDesktop
 
             Dispatcher.UIThread.Post(() =>
             {
-                var app = Application.Current?.ApplicationLifetime
+                var lifetime = Application.Current?.ApplicationLifetime
                     as IClassicDesktopStyleApplicationLifetime;
 
-                if (app is null || app.ShutdownMode != ShutdownMode.OnExplicitShutdown) return;
+                if (lifetime is null || lifetime.ShutdownMode != ShutdownMode.OnExplicitShutdown) return;
                 // The corner note does not count as an open window.
-                if (app.Windows.Any(w => w is not TrayNotice)) return;
+                if (lifetime.Windows.Any(w => w is not TrayNotice)) return;
 
                 if (WsService.IsRunning || UnattendedPrinting.StillStarting || Resuming)
                 {
@@ -454,8 +454,8 @@ namespace PrintingDesktop
             // Hidden windows fail IsVisible, so a window sent to the tray is brought back through
             // Restore.
             if (Application.Current?.ApplicationLifetime
-                is IClassicDesktopStyleApplicationLifetime backing
-                && backing.Windows.FirstOrDefault(w =>
+                is IClassicDesktopStyleApplicationLifetime lifetime
+                && lifetime.Windows.FirstOrDefault(w =>
                        w.IsVisible && w is LoginWindow or MainWindow) is { } open)
             {
                 if (open.WindowState == WindowState.Minimized)
@@ -532,8 +532,8 @@ namespace PrintingDesktop
             CloseNotice();
 
             if (Application.Current?.ApplicationLifetime
-                is IClassicDesktopStyleApplicationLifetime backing)
-                backing.Shutdown();
+                is IClassicDesktopStyleApplicationLifetime lifetime)
+                lifetime.Shutdown();
         }
     }
 }
