@@ -56,10 +56,10 @@ public class PrinterSetupDialog : DialogBase
         panel.Children.Add(DialogParts.Rule());
 
         // The tags are what is sent: paper_columns and media_type.
-        _paper.Items.Add(new ComboBoxItem { Content = "80mm paper (48 columns)", Tag = 48 });
-        _paper.Items.Add(new ComboBoxItem { Content = "58mm paper (32 columns)", Tag = 32 });
-        _media.Items.Add(new ComboBoxItem { Content = "ESC/POS (most ticket printers)", Tag = "application/octet-stream" });
-        _media.Items.Add(new ComboBoxItem { Content = "Plain text", Tag = "text/plain" });
+        _paper.Items.Add(new ComboBoxItem { Content = "80mm paper (48 columns)", Tag = TicketRenderer.Columns80mm });
+        _paper.Items.Add(new ComboBoxItem { Content = "58mm paper (32 columns)", Tag = TicketRenderer.Columns58mm });
+        _media.Items.Add(new ComboBoxItem { Content = "ESC/POS (most ticket printers)", Tag = TicketRenderer.MediaEscPos });
+        _media.Items.Add(new ComboBoxItem { Content = "Plain text", Tag = TicketRenderer.MediaPlain });
         panel.Children.Add(Label("Paper width"));
         panel.Children.Add(_paper);
         panel.Children.Add(DialogParts.Spaced(Label("Printer language")));
@@ -90,8 +90,8 @@ public class PrinterSetupDialog : DialogBase
 
         Content = panel;
 
-        DialogParts.SelectTag(_paper, editing?.paper_columns ?? 48);
-        DialogParts.SelectTag(_media, editing?.media_type ?? "application/octet-stream");
+        DialogParts.SelectTag(_paper, editing?.paper_columns ?? TicketRenderer.Columns80mm);
+        DialogParts.SelectTag(_media, editing?.media_type ?? TicketRenderer.MediaEscPos);
         if (editing != null)
         {
             _name.Text = editing.name;
@@ -108,8 +108,8 @@ public class PrinterSetupDialog : DialogBase
         base.OnDetachedFromVisualTree(e);
     }
 
-    int Columns => DialogParts.SelectedTag(_paper, 48);
-    string MediaType => DialogParts.SelectedTag(_media, "application/octet-stream");
+    int Columns => DialogParts.SelectedTag(_paper, TicketRenderer.Columns80mm);
+    string MediaType => DialogParts.SelectedTag(_media, TicketRenderer.MediaEscPos);
 
     async void OnTest(object? s, RoutedEventArgs e)
     {
