@@ -45,15 +45,15 @@ public class ReceiptPrinterSetupDialog : DialogBase {
         panel.Children.Add(_picker);
 
         panel.Children.Add(DialogParts.Spaced(Label("Paper")));
-        _paper.Items.Add(new ComboBoxItem { Content = "80mm (48 columns)", Tag = 48 });
-        _paper.Items.Add(new ComboBoxItem { Content = "58mm (32 columns)", Tag = 32 });
-        DialogParts.SelectTag(_paper, editing?.paper_columns ?? 48);
+        _paper.Items.Add(new ComboBoxItem { Content = "80mm (48 columns)", Tag = TicketRenderer.Columns80mm });
+        _paper.Items.Add(new ComboBoxItem { Content = "58mm (32 columns)", Tag = TicketRenderer.Columns58mm });
+        DialogParts.SelectTag(_paper, editing?.paper_columns ?? TicketRenderer.Columns80mm);
         panel.Children.Add(_paper);
 
         panel.Children.Add(DialogParts.Spaced(Label("Format")));
-        _media.Items.Add(new ComboBoxItem { Content = "ESC/POS", Tag = "application/octet-stream" });
-        _media.Items.Add(new ComboBoxItem { Content = "Plain text", Tag = "text/plain" });
-        DialogParts.SelectTag(_media, editing?.media_type ?? "application/octet-stream");
+        _media.Items.Add(new ComboBoxItem { Content = "ESC/POS", Tag = TicketRenderer.MediaEscPos });
+        _media.Items.Add(new ComboBoxItem { Content = "Plain text", Tag = TicketRenderer.MediaPlain });
+        DialogParts.SelectTag(_media, editing?.media_type ?? TicketRenderer.MediaEscPos);
         panel.Children.Add(_media);
 
         panel.Children.Add(_status);
@@ -88,8 +88,8 @@ public class ReceiptPrinterSetupDialog : DialogBase {
         base.OnDetachedFromVisualTree(e);
     }
 
-    private int Columns => DialogParts.SelectedTag(_paper, 48);
-    private string Media => DialogParts.SelectedTag(_media, "application/octet-stream");
+    private int Columns => DialogParts.SelectedTag(_paper, TicketRenderer.Columns80mm);
+    private string Media => DialogParts.SelectedTag(_media, TicketRenderer.MediaEscPos);
 
     private async void OnTest(object? sender, RoutedEventArgs e) {
         var (transport, target) = _picker.Chosen();
