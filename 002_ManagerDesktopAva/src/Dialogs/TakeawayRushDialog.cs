@@ -73,7 +73,7 @@ public partial class TakeawayRushDialog : DialogBase
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-        bool busyOff = kind == Kind.BackToNormal;
+        bool backToNormal = kind == Kind.BackToNormal;
         // Created before the choices are built, because their change handlers write to it.
         _note = new TextBlock
         {
@@ -101,7 +101,7 @@ public partial class TakeawayRushDialog : DialogBase
             TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 12),
         });
         // Only BackToNormal shows the current state, and it has no choices.
-        if (busyOff)
+        if (backToNormal)
         {
             body.Children.Add(new TextBlock
             {
@@ -128,17 +128,17 @@ public partial class TakeawayRushDialog : DialogBase
             body.Children.Add(howMuch);
         }
 
-        if (!busyOff)
+        if (!backToNormal)
         {
             body.Children.Add(DialogParts.Spaced(DialogParts.Label("How long?")));
-            var how = new WrapPanel();
+            var howLong = new WrapPanel();
             foreach (var (name, label, value) in kind == Kind.Pause ? PauseLengths : BusyLengths)
             {
                 var r = Choice(name, label, value, "TakeawayRushLength", value == FirstLength);
                 _lengths.Add(r);
-                how.Children.Add(r);
+                howLong.Children.Add(r);
             }
-            body.Children.Add(how);
+            body.Children.Add(howLong);
             body.Children.Add(_note);
             ShowNote();
         }
