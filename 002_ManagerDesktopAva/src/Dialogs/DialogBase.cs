@@ -45,8 +45,8 @@ public class DialogBase : UserControl {
     /// false.
     /// </summary>
     public async Task<T?> ShowDialog<T>(Visual owner) {
-        var r = await DialogHost.ShowAsync(owner, this);
-        return r is T t ? t : default;
+        var result = await DialogHost.ShowAsync(owner, this);
+        return result is T t ? t : default;
     }
 
     protected static TextBlock Label(string text) => DialogParts.Label(text);

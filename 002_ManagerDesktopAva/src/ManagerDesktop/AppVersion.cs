@@ -13,9 +13,9 @@ namespace ManagerDesktop
         {
             // The name must match the embedded resource exactly. Any mismatch leaves the stream
             // null and shows "1.0.0" without complaint.
-            const string res = "ManagerDesktop.version.txt";
+            const string resourceName = "ManagerDesktop.version.txt";
 
-            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(res);
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
             if (stream == null)
             {
                 return "1.0.0";
