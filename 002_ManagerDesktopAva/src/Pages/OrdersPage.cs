@@ -436,7 +436,7 @@ namespace ManagerDesktop.Ava.Pages
         /// <summary>The server keeps 90 days of history; the calendar reaches at least that
         /// far back, counted in the restaurant's time zone.</summary>
         private static DateTime ServerFloor() =>
-            TimeZoneUtil.ToRestaurant(DateTime.UtcNow.AddDays(-90)).Date;
+            TimeZoneUtil.ToRestaurant(DateTime.UtcNow.AddDays(-OrderSearch.ServerDays)).Date;
 
         private async Task LoadFloor()
         {

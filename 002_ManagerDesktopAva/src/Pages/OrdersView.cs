@@ -9,5 +9,5 @@ public sealed class OrdersView
     /// Stays null until assigned, unlike the other fields, which have defaults.
     /// </summary>
     public string Target;
-    public string Sort = "incompleted_first";
+    public string Sort = OrdersPage.DefaultSort;
 }
