@@ -44,23 +44,23 @@ public partial class OrderDetailsPage : UserControl
 
     private const int MaxUnitRows = 300;
 
-    private ManagerDesktop.Models.Order? _order;
+    private Order? _order;
     private string? _localCopy;
 
-    private async System.Threading.Tasks.Task Load()
+    private async Task Load()
     {
         try
         {
             string? localCopy = null;
-            ManagerDesktop.Models.Order? o;
-            try { o = await ManagerDesktop.Services.ApiService.GetOrder(_orderId); }
+            Order? o;
+            try { o = await ApiService.GetOrder(_orderId); }
             catch (Exception ex)
             {
                 // Any failure falls back to the saved copy. Only a 404 is worded as the order
                 // being past the server's 90 days. While _localCopy is set, Render hides every
                 // action button.
                 o = ReadLocalCopy();
-                localCopy = ex is ManagerDesktop.Services.ApiException api && api.StatusCode == 404
+                localCopy = ex is ApiException api && api.StatusCode == 404
                     ? "Older than the 90 days the server keeps, so this is the copy saved on this computer. It can no longer be changed."
                     : "The server didn't answer, so this is the copy saved on this computer as of its last sync.";
             }
