@@ -18,19 +18,19 @@ public partial class OrdersPage : UserControl
     // and a receipt line
     private async void OnPrintOrder(object? s, RoutedEventArgs e)
     {
-        if (s is not Button { Tag: Order jobItem } button)
+        if (s is not Button { Tag: Order order } button)
             return;
 
         // Add returns false while this order's request is still running, so repeat clicks are
         // ignored. The set is shared with OnSendPrintJob, so one print action per order runs at a
         // time.
-        if (!_printBusy.Add(jobItem.order_id)) return;
+        if (!_printBusy.Add(order.order_id)) return;
         button.IsEnabled = false;
         string? error = null;
 
         try
         {
-            await ApiService.DontPrintOrder(jobItem.order_id);
+            await ApiService.DontPrintOrder(order.order_id);
         }
         catch (Exception ex)
         {
@@ -40,7 +40,7 @@ public partial class OrdersPage : UserControl
         }
 
         await Load();
-        _printBusy.Remove(jobItem.order_id);
+        _printBusy.Remove(order.order_id);
         button.IsEnabled = true;
         if (error is not null)
             await MessageDialog.Info(this, error, "Cancel Kitchen Print");
@@ -116,16 +116,16 @@ public partial class OrdersPage : UserControl
     private async Task OnSendPrintJob(
         object? s, Func<string, Task> send, string title)
     {
-        if (s is not Button { Tag: Order jobItem } button)
+        if (s is not Button { Tag: Order order } button)
             return;
 
-        if (!_printBusy.Add(jobItem.order_id)) return;
+        if (!_printBusy.Add(order.order_id)) return;
         button.IsEnabled = false;
         string? error = null;
 
         try
         {
-            await send(jobItem.order_id);
+            await send(order.order_id);
         }
         catch (Exception ex)
         {
@@ -133,7 +133,7 @@ public partial class OrdersPage : UserControl
         }
 
         await Load();
-        _printBusy.Remove(jobItem.order_id);
+        _printBusy.Remove(order.order_id);
         button.IsEnabled = true;
         if (error is not null)
             await MessageDialog.Info(this, error, title);
