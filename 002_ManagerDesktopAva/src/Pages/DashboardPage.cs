@@ -150,7 +150,7 @@ public partial class DashboardPage : UserControl
         try
         {
             var resp = await ApiService.GetOrderDailyStats(days);
-            var rows = resp?.days ?? new List<ManagerDesktop.Models.DailyStatsRow>();
+            var rows = resp?.days ?? new List<DailyStatsRow>();
             // Sums every returned day, e.g. rows with 4, 0 and 7 orders show 11.
             HistOrders.Text = rows.Sum(d => d.orders).ToString();
             HistCancelled.Text = rows.Sum(d => d.orders_cancelled).ToString();
