@@ -51,7 +51,7 @@ public static class LocalDbService
     ];
 
     // Sync calls at least this far apart, per restaurant.
-    private static readonly TimeSpan OrderSinceFloor = TimeSpan.FromMinutes(1);
+    private static readonly TimeSpan MinSyncInterval = TimeSpan.FromMinutes(1);
 
     /// <summary>
     /// With both maps cleared, the next SyncOrders and SyncServed are granted at once.
@@ -90,9 +90,9 @@ public static class LocalDbService
     internal static string? IdFromDb(SqliteDataReader r, int i)
     {
         if (r.IsDBNull(i)) return null;
-        if (r.GetValue(i) is not byte[] b || b.Length != 16) return r.GetString(i);
-        var h = Convert.ToHexString(b).ToLowerInvariant();
-        return $"{h.Substring(0, 8)}-{h.Substring(8, 4)}-{h.Substring(12, 4)}-{h.Substring(16, 4)}-{h[20..]}";
+        if (r.GetValue(i) is not byte[] bytes || bytes.Length != 16) return r.GetString(i);
+        var hex = Convert.ToHexString(bytes).ToLowerInvariant();
+        return $"{hex.Substring(0, 8)}-{hex.Substring(8, 4)}-{hex.Substring(12, 4)}-{hex.Substring(16, 4)}-{hex[20..]}";
     }
 
     /// <summary>
@@ -104,12 +104,12 @@ public static class LocalDbService
     {
         // Runs only when paid_amount was just added. With the watermarks gone, the next SyncOrders
         // asks for ten years back.
-        using var b = conn.CreateCommand();
-        b.CommandText = """
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = """
             UPDATE orders SET paid_amount = CASE WHEN payment_status = 'paid' THEN total - refunded ELSE 0 END;
             DELETE FROM order_sync_watermark;
             """;
-        b.ExecuteNonQuery();
+        cmd.ExecuteNonQuery();
     }
 
     /// <summary>
@@ -439,7 +439,7 @@ public static class LocalDbService
             // Example: turns granted at 10:00:00 and then asked at 10:00:59 are refused; asked at
             // 10:01:00 they are granted. A sync that fails or finds nothing still uses up its
             // minute.
-            if (lastUtc.TryGetValue(restaurantId, out var last) && nowUtc - last < OrderSinceFloor) return false;
+            if (lastUtc.TryGetValue(restaurantId, out var last) && nowUtc - last < MinSyncInterval) return false;
             lastUtc[restaurantId] = nowUtc;
             return true;
         }
@@ -995,7 +995,7 @@ public static class LocalDbService
     {
         // Ids are compared case-insensitively, so an item id in any case matches the lowercase
         // text IdFromDb produces.
-        var by = new Dictionary<string, List<ServedDish>>(StringComparer.OrdinalIgnoreCase);
+        var servedByItem = new Dictionary<string, List<ServedDish>>(StringComparer.OrdinalIgnoreCase);
         using (var cmd = conn.CreateCommand())
         {
             cmd.CommandText = """
@@ -1013,12 +1013,12 @@ public static class LocalDbService
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
-                if (!by.TryGetValue(IdFromDb(r, 0) ?? "", out var list)) by[IdFromDb(r, 0) ?? ""] = list = [];
+                if (!servedByItem.TryGetValue(IdFromDb(r, 0) ?? "", out var list)) servedByItem[IdFromDb(r, 0) ?? ""] = list = [];
                 list.Add(new ServedDish { staff_name = r.GetString(1), chef_name = r.GetString(2), served_at = ParseUtc(r.GetString(3)) });
             }
         }
         foreach (var item in o.items)
-            if (by.TryGetValue(item.id, out var list)) item.served = list;
+            if (servedByItem.TryGetValue(item.id, out var list)) item.served = list;
     }
 
     /// <summary>
@@ -1359,7 +1359,7 @@ public static class LocalDbService
             table_id = IdFromDb(r, 2),
             customer_name = r.IsDBNull(3) ? null : r.GetString(3),
             table_name = r.GetString(4),
-            order_number = r.IsDBNull(5) ? (int?)null : r.GetInt32(5),
+            order_number = r.IsDBNull(5) ? null : r.GetInt32(5),
             status = r.GetString(6),
             payment_status = r.GetString(7),
             total = (long)System.Math.Round(r.GetDouble(8) * 100.0),
