@@ -71,7 +71,7 @@ public static class HistoryRepair
         // Only days the server lists are compared. A day held only on this computer is left as it
         // is.
         var differ = server
-            .Where(d => !local.TryGetValue(d.day, out var l) || l.Item1 != d.orders || l.Item2 != d.checksum)
+            .Where(d => !local.TryGetValue(d.day, out var l) || l.Count != d.orders || l.Checksum != d.checksum)
             .Select(d => d.day).ToList();
         var servedDiffer = await ServedDaysThatDiffer(restaurantId, fromUtc).ConfigureAwait(false);
 
@@ -118,7 +118,7 @@ public static class HistoryRepair
             // time is brought to the same form before the two are compared.
             var updated = m.updated_at.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             // Any one of the three differing is enough to fetch the whole order again.
-            if (l.Item1 != updated || l.Item2 != m.total || l.Item3 != m.status)
+            if (l.UpdatedAt != updated || l.Cents != m.total || l.Status != m.status)
                 dubious.Add(m.order_id);
         }
 
@@ -150,7 +150,7 @@ public static class HistoryRepair
         var local = LocalDbService.ServedDayChecksums(restaurantId, fromUtc);
 
         return server
-            .Where(d => !local.TryGetValue(d.day, out var l) || l.Item1 != d.served || l.Item2 != d.checksum)
+            .Where(d => !local.TryGetValue(d.day, out var l) || l.Count != d.served || l.Checksum != d.checksum)
             .Select(d => d.day)
             .ToList();
     }
