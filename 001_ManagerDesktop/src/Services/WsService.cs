@@ -116,7 +116,7 @@ public static class WsService
     /// Called before every connection attempt, with whether it is the first
     /// attempt and whether the previous one was refused.
     /// </summary>
-    public static Func<WsService.ConnectAttempt, Task>? BeforeConnect { get; set; }
+    public static Func<ConnectAttempt, Task>? BeforeConnect { get; set; }
 
     public static string TokenRole(string? token)
     {
@@ -131,9 +131,9 @@ public static class WsService
             // Restores base64 padding: a 10-character segment gets (4 - 2) % 4 = 2 '=' and becomes
             // 12; a 12-character one gets none.
             b64 = b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=');
-            using var doc = System.Text.Json.JsonDocument.Parse(Convert.FromBase64String(b64));
+            using var doc = JsonDocument.Parse(Convert.FromBase64String(b64));
             return doc.RootElement.TryGetProperty("role", out var role)
-                   && role.ValueKind == System.Text.Json.JsonValueKind.String
+                   && role.ValueKind == JsonValueKind.String
                    ? role.GetString() ?? ""
                    : "";
         }
@@ -154,7 +154,7 @@ public static class WsService
             if (parts.Length < 2) return false;
             string b64 = parts[1].Replace('-', '+').Replace('_', '/');
             b64 = b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=');
-            using var doc = System.Text.Json.JsonDocument.Parse(Convert.FromBase64String(b64));
+            using var doc = JsonDocument.Parse(Convert.FromBase64String(b64));
             // A token with no numeric exp is treated as never lapsing.
             if (!doc.RootElement.TryGetProperty("exp", out var exp)
                 || !exp.TryGetInt64(out long expSec))
@@ -439,7 +439,7 @@ public static class WsService
             printerId, printerName,
             payload.TryGetProperty("address", out var addr) && addr.ValueKind == JsonValueKind.String ? addr.GetString()! : "",
             "",
-            payload.TryGetProperty("paper_columns", out var cols) && cols.ValueKind == JsonValueKind.Number && cols.TryGetInt32(out var pc) ? pc : 48,
+            payload.TryGetProperty("paper_columns", out var cols) && cols.ValueKind == JsonValueKind.Number && cols.TryGetInt32(out var pc) ? pc : TicketRenderer.Columns80mm,
             payload.TryGetProperty("media_type", out var media) && media.ValueKind == JsonValueKind.String ? media.GetString()! : "",
             copies);
 
@@ -637,7 +637,7 @@ public static class WsService
                         if (id is null || id.Length == 0) continue;
                         // Only a literal true counts; a missing or non-boolean value means not
                         // sold out.
-                        bool so = item.TryGetProperty("sold_out", out var soEl)
+                        bool soldOut = item.TryGetProperty("sold_out", out var soEl)
                             && soEl.ValueKind == JsonValueKind.True;
                         // A missing or unparseable time gives null; a parsed one is converted to
                         // UTC.
@@ -648,7 +648,7 @@ public static class WsService
                         bool rest = item.TryGetProperty("sold_out_rest_of_day", out var restEl)
                             && restEl.ValueKind == JsonValueKind.True;
                         changes.Add(new SoldOutChange
-                        { id = id, sold_out = so, sold_out_until = until, sold_out_rest_of_day = rest });
+                        { id = id, sold_out = soldOut, sold_out_until = until, sold_out_rest_of_day = rest });
                     }
                     // A batch in which every row was skipped raises nothing.
                     if (changes.Count > 0)
