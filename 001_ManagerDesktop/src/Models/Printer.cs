@@ -5,7 +5,7 @@ using ManagerDesktop.Services;
 namespace ManagerDesktop.Models;
 
 /// <summary>A restaurant's printer, as the server lists it.</summary>
-public class PrinterInfo : System.ComponentModel.INotifyPropertyChanged
+public class PrinterInfo : INotifyPropertyChanged
 {
     public string id { get; set; } = "";
     public string name { get; set; } = "";
@@ -20,13 +20,13 @@ public class PrinterInfo : System.ComponentModel.INotifyPropertyChanged
     /// <summary>
     /// The default of 48 columns shows as 80mm in AddressLabel. Only 32 shows as 58mm.
     /// </summary>
-    public int paper_columns { get; set; } = 48;
+    public int paper_columns { get; set; } = TicketRenderer.Columns80mm;
 
     public string media_type { get; set; } = "application/octet-stream";
 
     public int copies { get; set; } = 1;
 
-    public ManagerDesktop.Services.OrderPrinter ToOrderPrinter() => ManagerDesktop.Services.OrderPrinter.Create(id, name, address, mac, paper_columns, media_type, copies);
+    public OrderPrinter ToOrderPrinter() => OrderPrinter.Create(id, name, address, mac, paper_columns, media_type, copies);
     /// <summary>
     /// Each call builds a new OrderPrinter, so the address rules live in OrderPrinter.Create and
     /// not here.
@@ -37,7 +37,7 @@ public class PrinterInfo : System.ComponentModel.INotifyPropertyChanged
     /// 32 columns is labelled 58mm and every other width is labelled 80mm. Only "text/plain" is
     /// labelled plain text; every other media type shows as ESC/POS.
     /// </summary>
-    public string AddressLabel { get { var p = ToOrderPrinter(); if (!p.HasAddress) return ""; return p.Address + " · " + (p.PaperColumns == 32 ? "58mm" : "80mm") + " paper · " + (p.MediaType == "text/plain" ? "plain text" : "ESC/POS"); } }
+    public string AddressLabel { get { var p = ToOrderPrinter(); if (!p.HasAddress) return ""; return p.Address + " · " + (p.PaperColumns == TicketRenderer.Columns58mm ? "58mm" : "80mm") + " paper · " + (p.MediaType == "text/plain" ? "plain text" : "ESC/POS"); } }
 
     public const string NoAddressLabel = "No printer chosen yet — open Printer settings to choose it. Nothing can print its tickets until then.";
 
@@ -109,14 +109,14 @@ public class PrinterInfo : System.ComponentModel.INotifyPropertyChanged
              + "(" + string.Join(", ", shares_hardware_with) + "). Every order will print on it once per row.",
     };
 
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>
     /// Raises one PropertyChanged per name, in the order given.
     /// </summary>
     private void Raise(params string[] names)
     {
-        foreach (var n in names) PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(n));
+        foreach (var n in names) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
     }
 }
 
