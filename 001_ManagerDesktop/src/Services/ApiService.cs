@@ -709,7 +709,7 @@ public static class ApiService
     /// so an unchanged image costs a bare 304 and no pixels cross the wire.
     /// A success carries the bytes and the validator to send next time; anything
     /// else comes back without bytes, for the caller to count.
-    public static async Task<(System.Net.HttpStatusCode Status, byte[]? Bytes, DateTimeOffset? LastModified)>
+    public static async Task<(HttpStatusCode Status, byte[]? Bytes, DateTimeOffset? LastModified)>
         FetchImageIfModified(string url, DateTimeOffset? heldSince)
     {
         var req = new HttpRequestMessage(HttpMethod.Get, url);
@@ -723,11 +723,10 @@ public static class ApiService
         // bytes. The caller keeps the image it already holds.
         if (!resp.IsSuccessStatusCode)
             return (resp.StatusCode, null, null);
-        var status = resp.StatusCode;
         var bytes = await resp.Content.ReadAsByteArrayAsync();
         // LastModified is null when the server sends no such header. The next call then sends no
         // If-Modified-Since and gets the full image again.
-        return (status, bytes, resp.Content.Headers.LastModified);
+        return (resp.StatusCode, bytes, resp.Content.Headers.LastModified);
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────────
