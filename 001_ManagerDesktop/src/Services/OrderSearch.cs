@@ -215,7 +215,7 @@ public static class OrderSearch
         // Both ends of the day go as instants.
         var dayStartUtc = TimeZoneUtil.DayStartUtc(day.Date);
         var dayEndUtc = TimeZoneUtil.DayStartUtc(day.Date.AddDays(1));
-        Models.OrderSearchPage? answer;
+        OrderSearchPage? answer;
         try
         {
             answer = await ApiService.SearchOrders(sort, split, null, 0, 0, day.Date);
