@@ -122,27 +122,27 @@ public static class MenuPhotoFit
         var inHeight = stored.Height;
         // These scale stored pixels to the size of at. When sideways, the output width is drawn
         // from the stored height and the other way round.
-        var flippedX = at.Width / (sideways ? inHeight : inWidth);
-        var flippedY = at.Height / (sideways ? inWidth : inHeight);
+        var scaleX = at.Width / (sideways ? inHeight : inWidth);
+        var scaleY = at.Height / (sideways ? inWidth : inHeight);
         // Sideways, each output axis is scaled by the stored axis it is
         // drawn from rather than the one it sits on.
         var turn = origin switch
         {
-            SKEncodedOrigin.TopRight => new SKMatrix(-flippedX, 0, flippedX * inWidth,
-                0, flippedY, 0, 0, 0, 1),
-            SKEncodedOrigin.BottomRight => new SKMatrix(-flippedX, 0, flippedX * inWidth,
-                0, -flippedY, flippedY * inHeight, 0, 0, 1),
-            SKEncodedOrigin.BottomLeft => new SKMatrix(flippedX, 0, 0,
-                0, -flippedY, flippedY * inHeight, 0, 0, 1),
-            SKEncodedOrigin.LeftTop => new SKMatrix(0, flippedX, 0,
-                flippedY, 0, 0, 0, 0, 1),
-            SKEncodedOrigin.RightTop => new SKMatrix(0, -flippedX, flippedX * inHeight,
-                flippedY, 0, 0, 0, 0, 1),
-            SKEncodedOrigin.RightBottom => new SKMatrix(0, -flippedX, flippedX * inHeight,
-                -flippedY, 0, flippedY * inWidth, 0, 0, 1),
-            SKEncodedOrigin.LeftBottom => new SKMatrix(0, flippedX, 0,
-                -flippedY, 0, flippedY * inWidth, 0, 0, 1),
-            _ => SKMatrix.CreateScale(flippedX, flippedY),
+            SKEncodedOrigin.TopRight => new SKMatrix(-scaleX, 0, scaleX * inWidth,
+                0, scaleY, 0, 0, 0, 1),
+            SKEncodedOrigin.BottomRight => new SKMatrix(-scaleX, 0, scaleX * inWidth,
+                0, -scaleY, scaleY * inHeight, 0, 0, 1),
+            SKEncodedOrigin.BottomLeft => new SKMatrix(scaleX, 0, 0,
+                0, -scaleY, scaleY * inHeight, 0, 0, 1),
+            SKEncodedOrigin.LeftTop => new SKMatrix(0, scaleX, 0,
+                scaleY, 0, 0, 0, 0, 1),
+            SKEncodedOrigin.RightTop => new SKMatrix(0, -scaleX, scaleX * inHeight,
+                scaleY, 0, 0, 0, 0, 1),
+            SKEncodedOrigin.RightBottom => new SKMatrix(0, -scaleX, scaleX * inHeight,
+                -scaleY, 0, scaleY * inWidth, 0, 0, 1),
+            SKEncodedOrigin.LeftBottom => new SKMatrix(0, scaleX, 0,
+                -scaleY, 0, scaleY * inWidth, 0, 0, 1),
+            _ => SKMatrix.CreateScale(scaleX, scaleY),
         };
         // The offset is applied after the turn, so at is in output pixels and may lie partly off
         // the canvas, which is what crops.
