@@ -11,7 +11,7 @@ namespace ManagerDesktop.Ava.Pages;
 public partial class OrdersPage : UserControl
 {
     // -----------------------------------------------------------------
-    //  row body builders
+    //  print-job and complete-all handlers
     // -----------------------------------------------------------------
 
     // the print-job buttons: a line that cancels the order's kitchen printing,
