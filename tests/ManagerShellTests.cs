@@ -168,7 +168,7 @@ public sealed class ManagerShellTests : JobsTestBase
     {
         var window = TopLevel.GetTopLevel(await Start())!;
         var bar = window.GetVisualDescendants().OfType<HelpMenuBar>().Single();
-        var version = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../002_ManagerDesktopAva/version.txt")).Trim();
+        var version = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../ManagerDesktopAva/version.txt")).Trim();
 
         foreach (var item in new[] { bar.VersionInfoItem, bar.UpdateItem })
         {
