@@ -3,12 +3,6 @@ using Velopack.Sources;
 
 namespace ManagerDesktop.Services;
 
-public static class PrinterTransport
-{
-    public const string Os      = "os";
-    public const string Network = "network";
-}
-
 public interface IAppUpdater
 {
     bool IsInstalled { get; }
