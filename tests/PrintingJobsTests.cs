@@ -26,7 +26,7 @@ using MainWindow = PrintingDesktop.MainWindow;
 
 namespace ManagerDesktop.Tests;
 
-// The kitchen-printing program (004) under the test App, wired as its Program wires it, against the
+// The kitchen-printing program (PrintingDesktop) under the test App, wired as its Program wires it, against the
 // stand-in server and TCP listeners the tests open as printers.
 [Collection(CoreStatics.Name)]
 public sealed class PrintingJobsTests : IAsyncLifetime
