@@ -22,7 +22,7 @@ public class PrinterInfo : INotifyPropertyChanged
     /// </summary>
     public int paper_columns { get; set; } = TicketRenderer.Columns80mm;
 
-    public string media_type { get; set; } = "application/octet-stream";
+    public string media_type { get; set; } = TicketRenderer.MediaEscPos;
 
     public int copies { get; set; } = 1;
 
@@ -37,7 +37,7 @@ public class PrinterInfo : INotifyPropertyChanged
     /// 32 columns is labelled 58mm and every other width is labelled 80mm. Only "text/plain" is
     /// labelled plain text; every other media type shows as ESC/POS.
     /// </summary>
-    public string AddressLabel { get { var p = ToOrderPrinter(); if (!p.HasAddress) return ""; return p.Address + " · " + (p.PaperColumns == TicketRenderer.Columns58mm ? "58mm" : "80mm") + " paper · " + (p.MediaType == "text/plain" ? "plain text" : "ESC/POS"); } }
+    public string AddressLabel { get { var p = ToOrderPrinter(); if (!p.HasAddress) return ""; return p.Address + " · " + (p.PaperColumns == TicketRenderer.Columns58mm ? "58mm" : "80mm") + " paper · " + (p.MediaType == TicketRenderer.MediaPlain ? "plain text" : "ESC/POS"); } }
 
     public const string NoAddressLabel = "No printer chosen yet — open Printer settings to choose it. Nothing can print its tickets until then.";
 

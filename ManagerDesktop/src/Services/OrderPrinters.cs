@@ -31,7 +31,7 @@ public sealed record OrderPrinter(string Id, string Name, string Address, string
         Address: (address ?? "").Trim(),
         Mac: MacResolver.Normalise(mac ?? ""),
         PaperColumns: TicketRenderer.NormaliseColumns(paperColumns) == paperColumns ? paperColumns : TicketRenderer.Columns80mm,
-        MediaType: mediaType == "text/plain" ? "text/plain" : "application/octet-stream",
+        MediaType: mediaType == TicketRenderer.MediaPlain ? TicketRenderer.MediaPlain : TicketRenderer.MediaEscPos,
         Copies: copies < 1 ? 1 : copies);
 }
 

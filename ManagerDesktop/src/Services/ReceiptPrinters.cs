@@ -59,8 +59,8 @@ public static class ReceiptPrinters
                 // Widths are normalised on load, so later layout never sees an unsupported value.
                 p.paper_columns = Services.TicketRenderer.NormaliseColumns(p.paper_columns);
                 // Any media type other than text/plain becomes ESC/POS.
-                if (p.media_type != "text/plain")
-                    p.media_type = "application/octet-stream";
+                if (p.media_type != Services.TicketRenderer.MediaPlain)
+                    p.media_type = Services.TicketRenderer.MediaEscPos;
 
                 // Only the transports this app can run; anything else gets the default.
                 if (!RawPrinting.Transports.Contains(p.transport))
@@ -221,7 +221,7 @@ public class ReceiptPrinter : INotifyPropertyChanged
     [System.Text.Json.Serialization.JsonIgnore]
     public string FormatLabel =>
         PaperLabel + " paper · " +
-        (media_type == "text/plain" ? "plain text" : "ESC/POS");
+        (media_type == TicketRenderer.MediaPlain ? "plain text" : "ESC/POS");
 
     /// <summary>
     /// Paper width in printable characters: 48 for 80mm rolls, 32 for 58mm ones.
@@ -229,7 +229,7 @@ public class ReceiptPrinter : INotifyPropertyChanged
     public int paper_columns { get; set; } = TicketRenderer.Columns80mm;
 
     /// <summary>Content type the printed bytes are sent as. ESC/POS unless told otherwise.</summary>
-    public string media_type { get; set; } = "application/octet-stream";
+    public string media_type { get; set; } = TicketRenderer.MediaEscPos;
 
     /// <summary>True once a destination has been chosen.</summary>
     [System.Text.Json.Serialization.JsonIgnore]

@@ -142,7 +142,7 @@ public static class ReceiptPrinting
         var columns = reference?.paper_columns ?? TicketRenderer.Columns80mm;
 
         // The preview box wants lines, which is what the plain-text rendering is.
-        var bytes = ReceiptRenderer.Render(receipt, "text/plain", columns);
+        var bytes = ReceiptRenderer.Render(receipt, TicketRenderer.MediaPlain, columns);
         // The plain-text rendering is decoded as UTF-8 for display.
         return System.Text.Encoding.UTF8.GetString(bytes);
     }

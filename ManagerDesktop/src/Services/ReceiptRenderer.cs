@@ -21,7 +21,7 @@ public static class ReceiptRenderer
         columns = Services.TicketRenderer.NormaliseColumns(columns);
         var lines = Layout(receipt, columns);
         // Any media type other than text/plain is emitted as ESC/POS.
-        return mediaType == "text/plain"
+        return mediaType == Services.TicketRenderer.MediaPlain
             ? Services.TicketRenderer.EmitPlain(lines, columns)
             : Services.TicketRenderer.EmitEscPos(lines);
     }
@@ -36,7 +36,7 @@ public static class ReceiptRenderer
         columns = Services.TicketRenderer.NormaliseColumns(columns);
 
         var lines = Layout(receipt, columns);
-        return mediaType == "text/plain"
+        return mediaType == Services.TicketRenderer.MediaPlain
             ? Services.TicketRenderer.EmitPlain(lines, columns)
             : Services.TicketRenderer.EmitEscPosForPrinter(lines, columns);
     }
